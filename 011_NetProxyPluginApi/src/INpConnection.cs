@@ -82,14 +82,14 @@ namespace NetProxy.PluginApi
         /// A string describing the security protocol used by the client.
         /// </para>
         /// </summary>
-        string ClientTls { get; }
+        string? ClientTls { get; }
 
         /// <summary>
         /// <para>
         /// A string describing the security protocol used by the endpoint.
         /// </para>
         /// </summary>
-        string EndpointTls { get; }
+        string? EndpointTls { get; }
 
         /// <summary>
         /// <para>
@@ -109,7 +109,7 @@ namespace NetProxy.PluginApi
         /// thus not for an earlier invocation of <see cref="IConnectionPluginV1.OrderEndpoints"/>.
         /// </para>
         /// </remarks>
-        NpEndpointInfo Endpoint { get; }
+        NpEndpointInfo? Endpoint { get; }
 
         /// <summary>
         /// <para>

@@ -20,7 +20,7 @@ public sealed class NpPluginAttribute : Attribute
 		Author = string.Empty;
 		// Defaults to the API version this assembly was compiled with, not the host's runtime
 		// version.
-		ApiVersion = NpApiVersion.Current;
+		ApiVersion = NpPluginApiInfo.Version;
 	}
 
 	/// <summary>Unique, short, stable identifier.</summary>
