@@ -266,7 +266,7 @@ namespace NetProxy.Service
 
                     // Each plugin is told about a proxy only after that proxy is in the
                     // collection, so a plugin that looks the proxy up can find it.
-                    proxy.Plugins.ProxyConfigurationChangedAsync(proxy.Info, NpChangeKind.Created).AsTask().GetAwaiter().GetResult();
+                    proxy.Plugins.ProxyConfigurationChangedAsync(proxy.Info, NpChangeKind.Added).AsTask().GetAwaiter().GetResult();
                 }
 
                 // This is a second save, because the one inside ApplySettings ran before the new
@@ -861,7 +861,7 @@ namespace NetProxy.Service
                     // A proxy whose id matches a running one is reported to the plugins as
                     // Updated; any other as Created. A changed proxy is not separately reported as
                     // Deleted.
-                    proxy.Plugins.ProxyConfigurationChangedAsync(proxy.Info, matches.Values.Any(o => o.Configuration.Id == desired.Id) ? NpChangeKind.Updated : NpChangeKind.Created).AsTask().GetAwaiter().GetResult();
+                    proxy.Plugins.ProxyConfigurationChangedAsync(proxy.Info, matches.Values.Any(o => o.Configuration.Id == desired.Id) ? NpChangeKind.Changed : NpChangeKind.Added).AsTask().GetAwaiter().GetResult();
 
                     // An added proxy is started only when AutoStart is set.
                     if (wasRunning || desired.AutoStart)
@@ -1147,7 +1147,7 @@ namespace NetProxy.Service
 
                 Singletons.Logging.Write(NpLogging.Severity.Debug, $"Proxy '{configuration.Name}' was {action}.");
 
-                proxy.Plugins.ProxyConfigurationChangedAsync(proxy.Info, existing is null ? NpChangeKind.Created : NpChangeKind.Updated).AsTask().GetAwaiter().GetResult();
+                proxy.Plugins.ProxyConfigurationChangedAsync(proxy.Info, existing is null ? NpChangeKind.Added : NpChangeKind.Changed).AsTask().GetAwaiter().GetResult();
 
                 //  'start', when it is given, says whether to start the proxy; otherwise AutoStart does.
                 if ((start ?? configuration.AutoStart) && proxy.Start(out string? reason) == false)

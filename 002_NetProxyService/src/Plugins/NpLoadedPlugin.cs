@@ -83,7 +83,7 @@ namespace NetProxy.Service.Plugins
             var severity = level switch
             {
                 NpPluginLogLevel.Verbose => NetProxy.Library.Utilities.NpLogging.Severity.Verbose,
-                NpPluginLogLevel.Information => NetProxy.Library.Utilities.NpLogging.Severity.Information,
+                NpPluginLogLevel.Information => NetProxy.Library.Utilities.NpLogging.Severity.Info,
                 NpPluginLogLevel.Warning => NetProxy.Library.Utilities.NpLogging.Severity.Warning,
                 _ => NetProxy.Library.Utilities.NpLogging.Severity.Error,
             };

@@ -46,7 +46,7 @@ namespace NetProxy.Service.Plugins
 
                 if (loaded.Count > 0)
                 {
-                    Singletons.Logging.Write(NpLogging.Severity.Information,
+                    Singletons.Logging.Write(NpLogging.Severity.Info,
                         $"Loaded {loaded.Where(o => o.IsLoaded).Count()} of {loaded.Count} plugins.");
                 }
             }

@@ -84,8 +84,8 @@ internal sealed class NpPluginSet
     /// <summary>
     /// Targets a single plugin rather than the whole set, so each plugin's tick is run on its own.
     /// </summary>
-    public ValueTask TickAsync(NpLoadedPlugin plugin)
-        => plugin.RunAsync(nameof(NpPlugin.OnTickAsync), (p, ct) => p.OnTickAsync(ct));
+    public async ValueTask TickAsync(NpLoadedPlugin plugin)
+        => await plugin.RunAsync(nameof(NpPlugin.OnTickAsync), (p, ct) => p.OnTickAsync(ct));
 
     public ValueTask ManagementLoginAsync(NpLoginInfo login) => NotifyAsync(nameof(NpPlugin.OnManagementLoginAsync), (o, ct) => o.OnManagementLoginAsync(login, ct));
     public ValueTask ErrorAsync(NpPluginError error) => NotifyAsync(nameof(NpPlugin.OnErrorAsync), (o, ct) => o.OnErrorAsync(error, ct));

@@ -84,10 +84,10 @@ namespace NetProxy.Service.Proxy
         internal NpProxyInfo Info => new NpProxyInfo(Configuration.Id, Configuration.Name, Configuration.ListenPort,
             Configuration.TrafficType switch
             {
-                TrafficType.PacketBased => NpTrafficKind.PacketBased,
+                TrafficType.Http => NpTrafficKind.Http,
                 TrafficType.Https => NpTrafficKind.Https,
                 TrafficType.Udp => NpTrafficKind.Udp,
-                _ => NpTrafficKind.StreamBased
+                _ => NpTrafficKind.Tcp
             });
 
         /// <summary>
@@ -362,7 +362,7 @@ namespace NetProxy.Service.Proxy
             {
                 // Only the relayed type changes; Configuration still says HTTPS, so the next start
                 // checks again.
-                EffectiveTrafficType = TrafficType.StreamBased;
+                EffectiveTrafficType = TrafficType.Tcp;
 
                 Singletons.Logging.Write(NpLogging.Severity.Error,
                     $"Proxy '{Configuration.Name}' is set to HTTPS but has no certificate, so the encrypted traffic is passed through untouched (header rules do not apply). Choose a certificate (PFX) to terminate TLS at the proxy.");

@@ -35,7 +35,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
     private bool _admitted;
     private bool _connecting;
     private NpPluginSet _plugins = NpPluginSet.Empty;
-    private NpDisconnectReason _disconnectReason = NpDisconnectReason.None;
+    private NpDisconnectReason _disconnectReason = NpDisconnectReason.Completed;
     private string? _hostName;
     private NpEndpointInfo? _endpointInfo;
     private readonly ConcurrentDictionary<string, object?> _state = new();
@@ -134,7 +134,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
             DestinationHostName = NpHostNames.Get(_endpointAddress),
             DestinationPort = _endpointPort,
             Protocol = type.ToString(),
-            Version = type is TrafficType.Http or TrafficType.Tls
+            Version = type is TrafficType.Http or TrafficType.Https
                 ? _clientIsHttp2 ? "HTTP/2" : "HTTP/1.x"
                 : string.Empty,
             ClientTls = FormatTls(clientTls),
@@ -193,6 +193,116 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         }
     }
 
+    /// <summary>
+    /// Runs the connection from accept to close: route and terminate TLS where needed, admit, ask the plugins,
+    /// connect to an endpoint, relay both ways, then close and tell the plugins.
+    /// </summary>
+    public async Task RunAsync()
+    {
+        try
+        {
+            if (_proxy is null)
+            {
+                // A shared port: the routes either all terminate TLS (the SNI name picks the proxy) or none does
+                // (the Host header picks it).
+                if (_listener.Routes.Any(o => o.TerminatesTls) ? !await TerminateClientTlsAsync() : !await PlainAndRouteAsync())
+                {
+                    return;
+                }
+            }
+            else if (_proxy.TerminatesTls)
+            {
+                if (!await TerminateClientTlsAsync())
+                {
+                    return;
+                }
+            }
+            else
+            {
+                _clientStream = _client.GetStream();
+            }
+
+            if (!await AdmitAsync() || !await DetectClientHttp2Async())
+            {
+                return;
+            }
+
+            _connecting = true;
+            var verdict = await _plugins.ConnectingAsync(this);
+            if (verdict.Allowed is false)
+            {
+                _disconnectReason = NpDisconnectReason.Denied;
+                Singletons.Logging.Write(NpLogging.Severity.Info, $"Connection {Id} from {_clientDisplay} was refused by a plugin. {verdict.Reason}");
+                return;
+            }
+
+            if (_clientStream is SslStream)
+            {
+                await _plugins.ClientTlsEstablishedAsync(this);
+            }
+
+            if (!await ConnectToEndpointAsync())
+            {
+                _disconnectReason = NpDisconnectReason.EndpointUnavailable;
+                await AnswerUnavailableAsync();
+                return;
+            }
+
+            await _plugins.ConnectedAsync(this);
+
+            await Task.WhenAll(
+                PumpAsync(_clientStream!, _endpointStream!, ConnectionDirection.ClientToEndpoint, _initialClientBytes),
+                PumpAsync(_endpointStream!, _clientStream!, ConnectionDirection.EndpointToClient));
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or IOException or SocketException)
+        {
+            MarkEnded(NpDisconnectReason.Aborted);
+        }
+        catch (Exception ex)
+        {
+            MarkEnded(NpDisconnectReason.Error);
+            Singletons.Logging.Write($"Connection {Id} from {_clientDisplay} failed", ex);
+        }
+        finally
+        {
+            await CloseAsync();
+        }
+    }
+
+    private async Task<bool> PlainAndRouteAsync()
+    {
+        _clientStream = _client.GetStream();
+        return await PeekAndRouteAsync();
+    }
+
+    private async Task CloseAsync()
+    {
+        try
+        {
+            if (_connecting)
+            {
+                await _plugins.DisconnectingAsync(this, _disconnectReason);
+            }
+
+            CloseSockets();
+
+            if (_connecting)
+            {
+                await _plugins.DisconnectedAsync(this, new NpDisconnectInfo(_disconnectReason,
+                    DateTime.UtcNow - StartDateTime, Interlocked.Read(ref _bytesIn), Interlocked.Read(ref _bytesOut)));
+            }
+        }
+        catch (Exception ex)
+        {
+            Singletons.Logging.Write($"Closing connection {Id} from {_clientDisplay} failed", ex);
+        }
+        finally
+        {
+            CloseSockets();
+            Finish();
+        }
+    }
+
     private async Task<bool> AdmitAsync()
     {
         // The plugin set is taken from the proxy once, so plugins changed later do not affect this
@@ -201,7 +311,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
 
         if (!_proxy.TryAdmit(_clientKey))
         {
-            _disconnectReason = NpDisconnectReason.ConnectionRefused;
+            _disconnectReason = NpDisconnectReason.Denied;
             await _plugins.ConnectionRefusedAsync(_proxy.Info, _clientKey, "The proxy is at one of its connection limits.");
             return false;
         }
@@ -216,7 +326,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         // it is refused here and Finish undoes the counts.
         if (_proxy.IsRunning is false)
         {
-            _disconnectReason = NpDisconnectReason.ProxyStopped;
+            _disconnectReason = NpDisconnectReason.Aborted;
             return false;
         }
 
@@ -240,7 +350,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
     /// </summary>
     private void MarkEnded(NpDisconnectReason reason)
     {
-        if (_disconnectReason == NpDisconnectReason.None)
+        if (_disconnectReason == NpDisconnectReason.Completed)
         {
             _disconnectReason = reason;
         }
@@ -538,7 +648,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         if (order.Count > 1)
         {
             var reordering = new NpEndpointOrderEventArgs(this,
-                order.Select(o => new NpEndpointInfo(o.Id, o.Address, o.Port, o.TrafficType == TrafficType.Tls)));
+                order.Select(o => new NpEndpointInfo(o.Id, o.Address, o.Port, o.TrafficType == TrafficType.Https)));
 
             await _plugins.EndpointsOrderingAsync(reordering);
 
@@ -555,7 +665,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         {
             _abort.Token.ThrowIfCancellationRequested();
 
-            var info = new NpEndpointInfo(endpoint.Id, endpoint.Address, endpoint.Port, endpoint.TrafficType == TrafficType.Tls);
+            var info = new NpEndpointInfo(endpoint.Id, endpoint.Address, endpoint.Port, endpoint.TrafficType == TrafficType.Https);
             var verdict = await _plugins.EndpointConnectingAsync(this, info);
             if (verdict.Allowed is false)
             {
@@ -577,7 +687,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
 
                 Stream stream = client.GetStream();
 
-                if (endpoint.TrafficType == TrafficType.Tls)
+                if (endpoint.TrafficType == TrafficType.Https)
                 {
                     stream = await StartEndpointTlsAsync(endpoint, stream);
                 }
@@ -654,7 +764,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
 
             await FinishAnsweringClientAsync();
 
-            _disconnectReason = NpDisconnectReason.RefusedByEndpoint;
+            _disconnectReason = NpDisconnectReason.EndpointUnavailable;
 
             // Reads and discards what the client still sends until it closes or the 5-second
             // cancel set in FinishAnsweringClientAsync fires, so the reply is not cut off by a
@@ -735,7 +845,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         // overflow.
         var buffer = new PumpBuffer(Math.Max(configuration.InitialBufferSize, initialBytes?.Length ?? 0));
         var parser = CreateHttpParser(direction);
-        var dataDirection = direction == ConnectionDirection.ClientToEndpoint ? NpDataDirection.Request : NpDataDirection.Response;
+        var dataDirection = direction == ConnectionDirection.ClientToEndpoint ? NpDataDirection.ClientToEndpoint : NpDataDirection.EndpointToClient;
         bool draining = false;
 
         try
@@ -918,11 +1028,11 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         {
             // Cancellation means this or the other side stopped the connection, so no further
             // Abort is needed.
-            MarkEnded(NpDisconnectReason.ProxyStopped);
+            MarkEnded(NpDisconnectReason.Aborted);
         }
         catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException)
         {
-            MarkEnded(NpDisconnectReason.ProxyStopped);
+            MarkEnded(NpDisconnectReason.Aborted);
             Singletons.Logging.Write(NpLogging.Severity.Info, $"Connection {Id} from {_clientDisplay} ({(direction == ConnectionDirection.ClientToEndpoint ? "client to endpoint" : "endpoint to client")}) ended: {ex.GetBaseException().Message}");
             Abort();
         }
@@ -1034,7 +1144,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
     {
         // Returns null, so bytes are relayed as they are, unless the traffic is HTTP or TLS and
         // there are header rules, forwarded headers, or a scheme change.
-        if (_proxy!.EffectiveTrafficType != TrafficType.Http && _proxy.EffectiveTrafficType != TrafficType.Tls)
+        if (_proxy!.EffectiveTrafficType != TrafficType.Http && _proxy.EffectiveTrafficType != TrafficType.Https)
         {
             return null;
         }
@@ -1043,7 +1153,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         bool hasRules = _proxy.Configuration.HttpHeaderRules.Collection.Any(o =>
             o.Enabled && (o.HeaderType == wanted || o.HeaderType == HttpHeaderType.Both));
 
-        var forwarded = direction == ConnectionDirection.ClientToEndpoint && _proxy.Configuration.ForwardedHeaders != ForwardedHeadersMode.Ignore
+        var forwarded = direction == ConnectionDirection.ClientToEndpoint && _proxy.Configuration.ForwardedHeaders != ForwardedHeadersMode.None
             ? new NpForwardedHeaders(_proxy.Configuration.ForwardedHeaders, _clientKey, _proxy.TerminatesTls ? "https" : "http")
             : null;
 

@@ -164,7 +164,7 @@ internal class NpProxyListener
         var basis = $"Port {port} is already in use by proxy '{otherName}'.";
 
         //  Nothing to tell proxies that may take anything apart, so no sharing with one.
-        if (proxy.EffectiveTrafficType == TrafficType.Unknown || existing.Any(o => o.EffectiveTrafficType == TrafficType.Unknown))
+        if (proxy.EffectiveTrafficType == TrafficType.Tcp || existing.Any(o => o.EffectiveTrafficType == TrafficType.Tcp))
         {
             return $"{basis} Only HTTP and HTTPS proxies can share a port.";
         }

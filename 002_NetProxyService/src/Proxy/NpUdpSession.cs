@@ -1,5 +1,5 @@
 using NetProxy.Library.Payloads;
-using NetProxy.Library.Utilities.NpLogging;
+using NetProxy.Library.Utilities;
 using NetProxy.PluginApi;
 using NetProxy.Service.Plugins;
 using System.Buffers;
@@ -150,7 +150,7 @@ namespace NetProxy.Service.Proxy
                 NpVerdict admitted = await _plugins.ConnectingAsync(this);
                 if (!admitted.Allowed)
                 {
-                    _reason = NpDisconnectReason.Refused;
+                    _reason = NpDisconnectReason.Denied;
                     _listener.Refuse(_clientKey);
                     Singletons.Logging.Write(NpLogging.Severity.Verbose,
                         $"UDP session {Id} from {_clientKey} was not allowed. {admitted.Reason}");
@@ -162,7 +162,7 @@ namespace NetProxy.Service.Proxy
                 // session.
                 if (!await ConnectToEndpointAsync())
                 {
-                    _reason = NpDisconnectReason.EndpointRefused;
+                    _reason = NpDisconnectReason.EndpointUnavailable;
                     _listener.Refuse(_clientKey);
                     return;
                 }
@@ -190,17 +190,17 @@ namespace NetProxy.Service.Proxy
             {
                 // MarkEnded keeps any reason set earlier, such as IdleTimeout or PluginClosed. The
                 // cancellation caused by Abort therefore does not overwrite the real reason.
-                MarkEnded(NpDisconnectReason.ProxyRestarted);
+                MarkEnded(NpDisconnectReason.Aborted);
             }
             catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
             {
-                MarkEnded(NpDisconnectReason.ProxyRestarted);
+                MarkEnded(NpDisconnectReason.Aborted);
                 Singletons.Logging.Write(NpLogging.Severity.Verbose,
                     $"UDP session {Id} from {_clientKey} ended: {ex.GetBaseException().Message}");
             }
             catch (Exception ex)
             {
-                MarkEnded(NpDisconnectReason.Exception);
+                MarkEnded(NpDisconnectReason.Error);
                 Singletons.Logging.Write($"UDP session {Id} from {_clientKey} failed", ex);
                 await _plugins.ErrorAsync(new NpPluginError($"UDP session {Id} from {_clientKey} failed: {ex.GetBaseException().Message}",
                     ex, _proxy.Info, this));
@@ -330,7 +330,7 @@ namespace NetProxy.Service.Proxy
                 // Cancellation is checked before each attempt so a shutdown does not go on to try
                 // the remaining endpoints.
                 _abort.Token.ThrowIfCancellationRequested();
-                var info = new NpEndpointInfo(endpoint.Id, endpoint.Address, endpoint.Port);
+                var info = new NpEndpointInfo(endpoint.Id, endpoint.Address, endpoint.Port, false);
                 NpVerdict verdict = await _plugins.EndpointConnectingAsync(this, info);
                 if (!verdict.Allowed)
                 {
@@ -391,7 +391,7 @@ namespace NetProxy.Service.Proxy
             {
                 return data;
             }
-            var received = new NpDataEventArgs(this, direction, data);
+            var received = new NpDataEventArgs(this, direction, data, false, false);
             await _plugins.DataReceivedAsync(received);
             if (received.CloseReason is not null)
             {
@@ -402,7 +402,7 @@ namespace NetProxy.Service.Proxy
             {
                 return null;
             }
-            var sending = new NpDataEventArgs(this, direction, received.Data);
+            var sending = new NpDataEventArgs(this, direction, received.Data, false, false);
             await _plugins.DataSendingAsync(sending);
             if (sending.CloseReason is not null)
             {
@@ -416,7 +416,7 @@ namespace NetProxy.Service.Proxy
 
         private void ClosedByPlugin(string reason)
         {
-            _reason = NpDisconnectReason.PluginClosed;
+            _reason = NpDisconnectReason.ClosedByPlugin;
             Singletons.Logging.Write(NpLogging.Severity.Verbose,
                 $"UDP session {Id} from {_clientKey} was closed by a plugin: {reason}");
             Abort();
@@ -492,7 +492,7 @@ namespace NetProxy.Service.Proxy
             }
             catch (SocketException ex)
             {
-                MarkEnded(NpDisconnectReason.ProxyRestarted);
+                MarkEnded(NpDisconnectReason.Aborted);
                 Singletons.Logging.Write(NpLogging.Severity.Verbose,
                     $"UDP session {Id} from {_clientKey} ended: {ex.GetBaseException().Message}");
                 Abort();
@@ -513,7 +513,7 @@ namespace NetProxy.Service.Proxy
         private void EndpointIsDown(SocketException ex)
         {
             _endpointStatistics?.MarkFailed();
-            MarkEnded(NpDisconnectReason.EndpointRefused);
+            MarkEnded(NpDisconnectReason.EndpointUnavailable);
             Singletons.Logging.Write(NpLogging.Severity.Verbose,
                 $"UDP session {Id} from {_clientKey}: the endpoint is not there ({ex.SocketErrorCode}).");
             Abort();
@@ -576,7 +576,7 @@ namespace NetProxy.Service.Proxy
 
         void INpConnection.Close(string? reason)
         {
-            _reason = NpDisconnectReason.PluginClosed;
+            _reason = NpDisconnectReason.ClosedByPlugin;
             Singletons.Logging.Write(NpLogging.Severity.Verbose,
                 $"UDP session {Id} from {_clientKey} was closed by a plugin: {reason}");
             Abort();
