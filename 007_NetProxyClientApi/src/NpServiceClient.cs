@@ -313,7 +313,7 @@ namespace NetProxy.ClientApi
             _client.Query(new QueryUserList()).Collection;
 
         public string? AddUser(string userName, string password, string description = "")
-            => UserAction(NpUserAction.Add, userName, password, description);
+            => UserAction(NpUserAction.Create, userName, password, description);
 
         public string? RemoveUser(string userName)
             => UserAction(NpUserAction.Remove, userName, string.Empty, string.Empty);
