@@ -169,6 +169,7 @@ public class ProxyTests(ServiceFixture service)
         backend.Start();
         var configuration = Proxy(TrafficType.Http, ConnectionPattern.FailOver, ((IPEndPoint)backend.LocalEndpoint).Port);
         configuration.HttpHeaderRules.Collection = [new() { HeaderType = HttpHeaderType.Request, Action = HttpHeaderAction.Add, Name = "X-Added", Value = "h2" }];
+        configuration.AllowHttp2 = true;
         var proxy = Apply(client, configuration);
 
         using var h2 = new TcpClient();

@@ -17,7 +17,7 @@ namespace NetProxy.Library.Payloads.Routing
         public string? TlsCertificate { get; set; }
         public ForwardedHeadersMode ForwardedHeaders { get; set; } = ForwardedHeadersMode.None;
         public NpHttpHeaderRules HttpHeaderRules { get; set; } = new();
-        public bool AllowHttp2 { get; set; } = true;
+        public bool AllowHttp2 { get; set; }
         public bool AutoStart { get; set; } = true;
         public bool UseStickySessions { get; set; }
         public int AcceptBacklogSize { get; set; } = 128;
