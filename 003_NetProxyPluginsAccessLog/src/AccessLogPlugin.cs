@@ -91,7 +91,7 @@ public sealed class AccessLogPlugin : NpPlugin
         try
         {
             _writer.Start();
-            Host.Log(NpPluginLogLevel.Info, "Writing the " + _format.ToString().ToLowerInvariant() + " access log to " + directory + ".");
+            Host.Log(NpPluginLogLevel.Information, "Writing the " + _format.ToString().ToLowerInvariant() + " access log to " + directory + ".");
         }
         catch (Exception ex)
         {
@@ -145,7 +145,7 @@ public sealed class AccessLogPlugin : NpPlugin
         {
             // A failure is logged at debug level only and never reaches the proxy, so traffic goes
             // on unaffected.
-            Host.Log(NpPluginLogLevel.Debug, "A request could not be logged: " + ex.GetBaseException().Message);
+            Host.Log(NpPluginLogLevel.Verbose, "A request could not be logged: " + ex.GetBaseException().Message);
         }
         return ValueTask.CompletedTask;
     }
@@ -164,7 +164,7 @@ public sealed class AccessLogPlugin : NpPlugin
         }
         catch (Exception ex)
         {
-            Host.Log(NpPluginLogLevel.Debug, "A connection could not be finished: " + ex.GetBaseException().Message);
+            Host.Log(NpPluginLogLevel.Verbose, "A connection could not be finished: " + ex.GetBaseException().Message);
         }
         return ValueTask.CompletedTask;
     }
@@ -174,7 +174,7 @@ public sealed class AccessLogPlugin : NpPlugin
     {
         return connection.Proxy.Traffic switch
         {
-            NpTrafficKind.Http or NpTrafficKind.Socks => true,
+            NpTrafficKind.Http or NpTrafficKind.Https => true,
             NpTrafficKind.Tcp => _includeTcp,
             _ => false,
         };

@@ -45,7 +45,7 @@ namespace NetProxy.Plugins.TrafficTracker
             // are fed from different threads.
             lock (_lock)
             {
-                if (direction == NpDataDirection.ClientToServer)
+                if (direction == NpDataDirection.ClientToEndpoint)
                     _requests.Feed(data);
                 else
                     _responses.Feed(data);

@@ -116,7 +116,7 @@ public sealed class TrafficTrackerPlugin : NpPlugin
         // traffic is never tracked.
         return connection.Proxy.Traffic switch
         {
-            NpTrafficKind.Auto => _settings.IncludeTcpProxies,
+            NpTrafficKind.Tcp => _settings.IncludeTcpProxies,
             NpTrafficKind.Http or NpTrafficKind.Https => true,
             _ => false
         };

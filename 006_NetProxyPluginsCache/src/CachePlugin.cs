@@ -81,7 +81,7 @@ public sealed class CachePlugin : NpPlugin
         if (_cache.Hits + _cache.Misses != _lastReportedHits)
         {
             _lastReportedHits = _cache.Hits + _cache.Misses;
-            Host.Log(NpPluginLogLevel.Debug,
+            Host.Log(NpPluginLogLevel.Verbose,
                      $"Cache: {_cache.Hits} hit(s), {_cache.Misses} miss(es), {_cache.Count} kept ({_cache.Bytes / 1024} KB), {_cache.Evicted} dropped to make room.");
         }
         return ValueTask.CompletedTask;
@@ -92,7 +92,7 @@ public sealed class CachePlugin : NpPlugin
         try
         {
             var connection = data.Connection;
-            if (connection.Proxy.Traffic is not (NpTrafficKind.Http or NpTrafficKind.WebSocket))
+            if (connection.Proxy.Traffic is not (NpTrafficKind.Http or NpTrafficKind.Https))
                 return ValueTask.CompletedTask;
 
             // Only HTTP/1.1 is followed; HTTP/2 is compressed and is left to the endpoint.
@@ -118,10 +118,10 @@ public sealed class CachePlugin : NpPlugin
                 // carries no body even when it states a length, so the parser is told not to wait
                 // for one.
                 state.Responses = new Http1StreamParser(
-                    isClient: false,
-                    suppressBody: head => head.StatusCode is < 100 or >= 200
+                    isRequest: false,
+                    onHead: head => head.StatusCode is < 100 or >= 200
                                        && state.Methods.TryPeek(out var method) && method == "HEAD",
-                    onResponse: () =>
+                    onMessageEnd: () =>
                     {
                         // A 1xx answer also ends here, yet the request it belongs to is still
                         // waiting; Outstanding is floored at zero so a stray answer cannot push it
@@ -138,14 +138,14 @@ public sealed class CachePlugin : NpPlugin
             // the order of what was asked, and two directions being followed on their own would not keep
             // that order once a request and its answer arrived together.
             lock (cache.Lock)
-                if (data.Direction == NpDataDirection.Outgoing) FromClient(cache, data);
+                if (data.Direction == NpDataDirection.ClientToEndpoint) FromClient(cache, data);
                 else FromEndpoint(cache, data);
         }
         catch (Exception caught)
         {
             // Any failure is only logged; the data still passes on unchanged, so a fault in
             // caching never stops traffic.
-            Host.Log(NpPluginLogLevel.Debug, "A request could not be cached: " + caught.GetBaseException().Message);
+            Host.Log(NpPluginLogLevel.Verbose, "A request could not be cached: " + caught.GetBaseException().Message);
         }
         return ValueTask.CompletedTask;
     }
@@ -295,7 +295,7 @@ public sealed class CachePlugin : NpPlugin
         public int Outstanding;
         public bool Disabled;
         public readonly object Lock = new();
-        public readonly RequestReader Reader = new(discardBodies: true);
+        public readonly RequestReader Reader = new(keepBuffer: true);
         public readonly Queue<string> Methods = new();
     }
 

@@ -83,7 +83,7 @@ public sealed class SecurityHeadersPlugin : NpPlugin
         foreach (string problem in read.Problems)
             Host.Log(NpPluginLogLevel.Warning, problem);
 
-        Host.Log(NpPluginLogLevel.Info,
+        Host.Log(NpPluginLogLevel.Information,
             $"Adding {string.Join(", ", _rules.Select(o => o.Name))}; removing {(_remove.Count == 0 ? "nothing" : string.Join(", ", _remove))}.");
         return ValueTask.CompletedTask;
     }
@@ -117,7 +117,7 @@ public sealed class SecurityHeadersPlugin : NpPlugin
             var connection = data.Connection;
             // Requests are followed only on HTTP/1 connections, which are the only ones whose
             // responses are rewritten.
-            if (data.Direction != NpDataDirection.ClientToServer || !IsHttp(connection) || connection.IsHttp2)
+            if (data.Direction != NpDataDirection.ClientToEndpoint || !IsHttp(connection) || connection.IsHttp2)
                 return ValueTask.CompletedTask;
 
             var state = StateOf(connection);
@@ -131,7 +131,7 @@ public sealed class SecurityHeadersPlugin : NpPlugin
         }
         catch (Exception exception)
         {
-            Host.Log(NpPluginLogLevel.Debug, "A request could not be followed: " + exception.GetBaseException().Message);
+            Host.Log(NpPluginLogLevel.Verbose, "A request could not be followed: " + exception.GetBaseException().Message);
         }
 
         return ValueTask.CompletedTask;
@@ -145,7 +145,7 @@ public sealed class SecurityHeadersPlugin : NpPlugin
         try
         {
             var connection = data.Connection;
-            if (data.Direction != NpDataDirection.ServerToClient || !IsHttp(connection))
+            if (data.Direction != NpDataDirection.EndpointToClient || !IsHttp(connection))
                 return ValueTask.CompletedTask;
 
             if (connection.IsHttp2)
@@ -174,7 +174,7 @@ public sealed class SecurityHeadersPlugin : NpPlugin
         }
         catch (Exception exception)
         {
-            Host.Log(NpPluginLogLevel.Debug, "A response could not be changed: " + exception.GetBaseException().Message);
+            Host.Log(NpPluginLogLevel.Verbose, "A response could not be changed: " + exception.GetBaseException().Message);
         }
 
         return ValueTask.CompletedTask;

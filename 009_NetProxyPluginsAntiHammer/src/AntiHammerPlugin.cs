@@ -65,7 +65,7 @@ public sealed class AntiHammerPlugin : NpPlugin
             // starts with no bans rather than failing to start.
             var carried = _guard.Bans.Load(_banFile);
             if (carried > 0)
-                Host.Log(NpPluginLogLevel.Info, $"{carried} ban(s) from before are still in force.");
+                Host.Log(NpPluginLogLevel.Information, $"{carried} ban(s) from before are still in force.");
         }
         catch (Exception ex)
         {
@@ -73,13 +73,13 @@ public sealed class AntiHammerPlugin : NpPlugin
                 + ex.GetBaseException().Message);
         }
 
-        Host.Log(NpPluginLogLevel.Info, _settings.LogOnly
+        Host.Log(NpPluginLogLevel.Information, _settings.LogOnly
             ? "Log-only: addresses that would be banned are logged, and not banned. Set LogOnly to false to ban them."
             : $"Banning for {_settings.BanMinutes} minute(s){(_settings.Escalate
                 ? ", twice as long every time an address is back" : string.Empty)}.");
 
         if (!_settings.HasTrustedProxies)
-            Host.Log(NpPluginLogLevel.Info, "No TrustedProxies are set, so the address that connects is the client. "
+            Host.Log(NpPluginLogLevel.Information, "No TrustedProxies are set, so the address that connects is the client. "
                 + "Behind Cloudflare set it to cloudflare.");
         return ValueTask.CompletedTask;
     }
@@ -102,7 +102,7 @@ public sealed class AntiHammerPlugin : NpPlugin
             // the reset still goes into the next report.
             var turned = Interlocked.Exchange(ref _blocked, 0);
             if (turned > 0)
-                Host.Log(NpPluginLogLevel.Info,
+                Host.Log(NpPluginLogLevel.Information,
                     $"Turned away {turned} connection(s) and request(s) from {_guard.Bans.ActiveCount} banned address(es) since the last report.");
         }
         catch (Exception ex)
@@ -117,11 +117,9 @@ public sealed class AntiHammerPlugin : NpPlugin
     {
         try
         {
-            // TLS traffic is only allowed here and never counted, as are allowed addresses and
-            // trusted proxies; a trusted proxy's clients are judged per request from their headers
-            // instead.
-            if (connection.Proxy.Traffic == NpTrafficKind.Tls ||
-                !AddressRange.TryParseAddress(connection.ClientAddress, out var address) ||
+            // Allowed addresses and trusted proxies are never counted; a trusted proxy's clients
+            // are judged per request from their headers instead.
+            if (!AddressRange.TryParseAddress(connection.ClientAddress, out var address) ||
                 _settings.IsAllowed(address) || _settings.IsTrustedProxy(address))
                 return ValueTask.FromResult(NpVerdict.Allow);
 
@@ -154,7 +152,7 @@ public sealed class AntiHammerPlugin : NpPlugin
         try
         {
             var connection = data.Connection;
-            if (data.Direction != NpDataDirection.ClientToTarget ||
+            if (data.Direction != NpDataDirection.ClientToEndpoint ||
                 connection.Proxy.Traffic is not (NpTrafficKind.Http or NpTrafficKind.Https) ||
                 !AddressRange.TryParseAddress(connection.ClientAddress, out var peer))
                 return ValueTask.CompletedTask;

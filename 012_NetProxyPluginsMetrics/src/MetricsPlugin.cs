@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Channels;
 using NetProxy.PluginApi;
@@ -231,7 +232,7 @@ namespace NetProxy.Plugins.Metrics
                 "netproxy_bytes_total",
                 MetricsRegistry.Labels(
                     ("proxy", connection.Proxy.Name),
-                    ("direction", direction == NpDataDirection.ToEndpoint ? "in" : "out")),
+                    ("direction", direction == NpDataDirection.ClientToEndpoint ? "in" : "out")),
                 byteCount);
             return ValueTask.CompletedTask;
         }
@@ -244,7 +245,7 @@ namespace NetProxy.Plugins.Metrics
                 INpConnection connection = data.Connection;
                 // Only HTTP proxies are parsed, and only when HttpMetrics is on; other traffic
                 // still counts bytes and connections.
-                if (!_http || connection.Proxy.Traffic is not (NpTrafficKind.Http or NpTrafficKind.HttpServer))
+                if (!_http || connection.Proxy.Traffic is not (NpTrafficKind.Http or NpTrafficKind.Https))
                 {
                     return ValueTask.CompletedTask;
                 }
@@ -273,7 +274,7 @@ namespace NetProxy.Plugins.Metrics
             }
             catch (Exception exception)
             {
-                Host.Log(NpPluginLogLevel.Debug,
+                Host.Log(NpPluginLogLevel.Verbose,
                     "A request could not be counted: " + exception.GetBaseException().Message);
             }
             return ValueTask.CompletedTask;

@@ -114,7 +114,7 @@ public sealed class MaintenancePlugin : NpPlugin
             INpConnection connection = data.Connection;
             // Only bytes coming from the client are looked at, so a request is caught before it
             // reaches a server; replies from the server pass untouched.
-            if (_page == null || data.Direction != NpDataDirection.Incoming || !IsWeb(connection) || !IsDown(out DateTime? plannedUntil))
+            if (_page == null || data.Direction != NpDataDirection.ClientToEndpoint || !IsWeb(connection) || !IsDown(out DateTime? plannedUntil))
             {
                 return ValueTask.CompletedTask;
             }
@@ -139,9 +139,9 @@ public sealed class MaintenancePlugin : NpPlugin
                 return ValueTask.CompletedTask;
             }
 
-            // remainingIsProxy tells the host the rest of the connection is handled here, so the
-            // request is not also sent on to the server.
-            data.Respond(_page.Response(RetryAfter(plannedUntil)), remainingIsProxy: true);
+            // Answering drops the request, so it is not also sent on to the server, and the
+            // connection is closed after the page.
+            data.Respond(_page.Response(RetryAfter(plannedUntil)), closeConnection: true);
             ReportPageProblem();
         }
         catch (Exception ex)
@@ -196,7 +196,7 @@ public sealed class MaintenancePlugin : NpPlugin
     }
 
     /// <summary>The plugin only answers over HTTP: on SOCKS there is nothing to give back.</summary>
-    private static bool IsWeb(INpConnection connection) => connection.Proxy.Traffic is NpTrafficKind.Http or NpTrafficKind.HttpWithHttps;
+    private static bool IsWeb(INpConnection connection) => connection.Proxy.Traffic is NpTrafficKind.Http or NpTrafficKind.Https;
 
     /// <summary>A client that negotiated HTTP/2 can not be sent the page; this is logged once.</summary>
     private void WarnAboutHttp2()

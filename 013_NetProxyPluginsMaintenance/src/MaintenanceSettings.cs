@@ -87,7 +87,7 @@ public sealed class MaintenanceSettings
         AddressRange range = default;
         foreach (string item in allow)
         {
-            if (AddressRange.TryParse(item, ref range))
+            if (AddressRange.TryParse(item, out range))
             {
                 allowRanges.Add(range);
             }

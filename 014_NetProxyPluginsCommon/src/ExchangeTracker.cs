@@ -64,7 +64,7 @@ internal sealed class ExchangeTracker
         // parsers consistent.
         lock (_lock)
         {
-            (direction == NpDataDirection.Inbound ? _requests : _responses).Feed(data);
+            (direction == NpDataDirection.ClientToEndpoint ? _requests : _responses).Feed(data);
         }
     }
 

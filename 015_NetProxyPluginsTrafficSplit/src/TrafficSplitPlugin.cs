@@ -77,7 +77,7 @@ public sealed class TrafficSplitPlugin : NpPlugin
             Host.Log(NpPluginLogLevel.Warning, problem);
 
         foreach (var rule in _rules)
-            Host.Log(NpPluginLogLevel.Info,
+            Host.Log(NpPluginLogLevel.Information,
                 $"{rule.Percent:0.##}% of clients{(rule.Proxy is null ? string.Empty : $" of '{rule.Proxy}'")} go {(rule.Only ? "only " : "first ")}to {string.Join(", ", rule.Endpoints.Select(o => $"{o.Address}:{o.Port}"))}.");
         if (_rules.Count == 0)
             Host.Log(NpPluginLogLevel.Warning, "There are no rules (Rule1=endpoints=10.0.0.6:8080; percent=10), so nothing is split.");
@@ -94,7 +94,7 @@ public sealed class TrafficSplitPlugin : NpPlugin
             // Cleared after the summary is taken, so each tick reports just the counts since the
             // tick before; an increment that lands between the two may be lost.
             _counts.Clear();
-            Host.Log(NpPluginLogLevel.Info, "In the last minute: " + string.Join("; ", summary) + ".");
+            Host.Log(NpPluginLogLevel.Information, "In the last minute: " + string.Join("; ", summary) + ".");
         }
 
         return ValueTask.CompletedTask;

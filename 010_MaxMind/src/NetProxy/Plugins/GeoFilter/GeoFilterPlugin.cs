@@ -165,10 +165,9 @@ public sealed class GeoFilterPlugin : NpPlugin
     {
         try
         {
-            // HTTPS passed through unopened is skipped here: it leaves no request to read, and a
-            // CDN in front would put its own address in the client's place. A trusted proxy is not
-            // judged by its own address, as its clients are checked per request.
-            if (connection.Proxy.Traffic != NpTrafficKind.HttpsForward && _policy.HasRules
+            // A trusted proxy is not judged by its own address, as its clients are checked per
+            // request.
+            if (_policy.HasRules
                 && AddressRange.TryParseAddress(connection.ClientAddress, out var client) && !_trusted.IsTrusted(client))
             {
                 var reason = Check(client, null);
@@ -192,15 +191,15 @@ public sealed class GeoFilterPlugin : NpPlugin
         try
         {
             var connection = data.Connection;
-            if (data.Direction != NpDataDirection.FromClient || !_policy.HasRules || !_trusted.Any
-                || connection.Proxy.Traffic is not (NpTrafficKind.Http or NpTrafficKind.HttpsTerminate)
+            if (data.Direction != NpDataDirection.ClientToEndpoint || !_policy.HasRules || !_trusted.Any
+                || connection.Proxy.Traffic is not (NpTrafficKind.Http or NpTrafficKind.Https)
                 || connection.IsHttp2 || !AddressRange.TryParseAddress(connection.ClientAddress, out var socket) || !_trusted.IsTrusted(socket))
                 return ValueTask.CompletedTask;
 
             // One reader per connection keeps partial request heads across data chunks, so a
             // header split over two reads is still found.
             if (!connection.State.TryGetValue(StateKey, out var state))
-                connection.State[StateKey] = state = new RequestReader(head: true);
+                connection.State[StateKey] = state = new RequestReader(keepBuffer: true);
 
             foreach (var request in HeadGate.Feed((RequestReader)state!, data))
             {
