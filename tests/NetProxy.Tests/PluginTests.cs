@@ -1,5 +1,6 @@
 using NetProxy.ClientApi;
 using NetProxy.Library;
+using NetProxy.Library.Payloads;
 using NetProxy.Library.Payloads.Routing;
 
 namespace NetProxy.Tests;
@@ -138,6 +139,150 @@ public class PluginTests(ServiceFixture service)
         Assert.Matches($"netproxy_http_requests_total\\{{[^}}]*proxy=\"{proxy.Name}\"[^}}]*code=\"2xx\"[^}}]*\\}} 1", metrics);
         Assert.StartsWith("HTTP/1.1 404", await Net.ExchangeAsync(port, Net.Get("127.0.0.1", "/other")));
     }
+
+    private static string DataDirectory(NpPluginGridItem plugin)
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TestSetup.ConfigurationName, "Plugins", plugin.Id.ToString("N"));
+
+    [Fact]
+    public async Task AntiHammerBansAProberAndRefusesItsNextConnection()
+    {
+        using var client = service.Connect();
+        using var backend = new Backend("A", http: true);
+        var plugin = AddPlugin(client, "009_NetProxyPluginsAntiHammer", "AntiHammer", new() { ["LogOnly"] = "false", ["AllowPrivate"] = "false" });
+        var proxy = HttpProxy(client, plugin, backend.Port);
+
+        Assert.StartsWith("HTTP/1.1 200", await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/.env")));
+        Assert.StartsWith("HTTP/1.1 200", await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/.git/config")));
+        var banned = await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/wp-login.php"));
+        Assert.StartsWith("HTTP/1.1 403 Forbidden", banned);
+        Assert.Matches("Retry-After: [1-9][0-9]*", banned);
+
+        Assert.True(await Net.IsClosedAsync(proxy.ListenPort));
+        Assert.Equal(2, backend.Requests.Count);
+
+        Assert.Null(client.PluginAction(plugin.Name, NpPluginAction.Delete));
+        Assert.Contains("\"127.0.0.1\"", File.ReadAllText(Path.Combine(DataDirectory(plugin), "bans.json")));
+    }
+
+    [Fact]
+    public async Task GeoFilterDeniesByTheCountryACdnNamesAndByItsDatabase()
+    {
+        using var client = service.Connect();
+        using var backend = new Backend("A", http: true);
+        var byHeader = HttpProxy(client, AddPlugin(client, "010_MaxMind", "GeoFilter", new() { ["TrustedProxies"] = "127.0.0.1", ["DenyCountries"] = "FR" }), backend.Port);
+
+        var denied = await Net.ExchangeAsync(byHeader.ListenPort, Net.Get("site", extra: "CF-Connecting-IP: 203.0.113.5\r\nCF-IPCountry: FR\r\n"));
+        Assert.StartsWith("HTTP/1.1 403", denied);
+        Assert.Contains("Access from your location is not available.", denied);
+        Assert.StartsWith("HTTP/1.1 200", await Net.ExchangeAsync(byHeader.ListenPort, Net.Get("site", extra: "CF-Connecting-IP: 203.0.113.5\r\nCF-IPCountry: DE\r\n")));
+
+        var database = Path.Combine(Directory.CreateTempSubdirectory().FullName, "country.mmdb");
+        File.WriteAllBytes(database, Mmdb.LoopbackIn("DE"));
+        var byDatabase = HttpProxy(client, AddPlugin(client, "010_MaxMind", "GeoFilter",
+            new() { ["CountryDatabase"] = database, ["AllowPrivate"] = "false", ["DenyCountries"] = "DE" }), backend.Port);
+        Assert.True(await Net.IsClosedAsync(byDatabase.ListenPort));
+    }
+
+    [Fact]
+    public async Task TrafficSplitSendsTheShareToItsEndpoints()
+    {
+        using var client = service.Connect();
+        using var a = new Backend("A", http: true);
+        using var b = new Backend("B", http: true);
+
+        foreach (var (percent, expected) in new[] { (100, "B"), (0, "A") })
+        {
+            var plugin = AddPlugin(client, "015_NetProxyPluginsTrafficSplit", "TrafficSplit",
+                new() { ["Rule1"] = $"endpoints=127.0.0.1:{b.Port}; percent={percent}; mode=only" });
+            var configuration = ProxyTests.Proxy(TrafficType.Http, ConnectionPattern.RoundRobin, a.Port, b.Port);
+            configuration.PluginIds = [plugin.Id];
+            var proxy = ProxyTests.Apply(client, configuration);
+            for (int i = 0; i < 4; i++)
+            {
+                Assert.Contains($"X-Backend: {expected}", await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site")));
+            }
+        }
+    }
+
+    [Fact]
+    public async Task AlertsTellAWebhookThatAnEndpointIsDown()
+    {
+        using var client = service.Connect();
+        using var hook = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        hook.Start();
+        var posts = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var connection = await hook.AcceptTcpClientAsync();
+                var text = await Net.ExchangeAsync(connection.GetStream(), "", 1);
+                var stream = connection.GetStream();
+                var buffer = new byte[65536];
+                while (!text.Contains("\r\n\r\n") || text.Length - text.IndexOf("\r\n\r\n") - 4 < int.Parse(System.Text.RegularExpressions.Regex.Match(text, "Content-Length: (\\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups[1].Value is { Length: > 0 } n ? n : "0"))
+                {
+                    text += System.Text.Encoding.UTF8.GetString(buffer, 0, await stream.ReadAsync(buffer));
+                }
+                lock (posts) { posts.Add(text); }
+                await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+            }
+        });
+
+        var plugin = AddPlugin(client, "001_NetProxyPluginsAlerts", "Alerts", new()
+        {
+            ["NotifyOnStart"] = "true",
+            ["Webhook.Url"] = $"http://127.0.0.1:{((System.Net.IPEndPoint)hook.LocalEndpoint).Port}/hook",
+            ["FailuresBeforeDown"] = "2",
+        });
+        Assert.Contains("NetProxy started", Until(() => { lock (posts) { return string.Join("\n", posts); } }, o => o.Contains("NetProxy started")));
+
+        var proxy = HttpProxy(client, plugin, ManagementTests.FreePort());
+        for (int i = 0; i < 2; i++)
+        {
+            await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site"), 1);
+        }
+        Assert.Contains("Endpoint down", Until(() => { lock (posts) { return string.Join("\n", posts); } }, o => o.Contains("Endpoint down")));
+    }
+}
+
+/// <summary>
+/// Writes the smallest MaxMind DB (format 2.0, IPv4, 24-bit records) that places 127.0.0.0/8 in one country.
+/// </summary>
+internal static class Mmdb
+{
+    public static byte[] LoopbackIn(string country)
+    {
+        const int nodes = 8;
+        var output = new List<byte>();
+        for (int node = 0; node < nodes; node++)
+        {
+            // The path follows the bits of 127 (0111 1111); the other branch of each node holds no data.
+            int onPath = node == nodes - 1 ? nodes + 16 : node + 1;
+            bool one = node > 0;
+            int left = one ? nodes : onPath, right = one ? onPath : nodes;
+            output.AddRange([(byte)(left >> 16), (byte)(left >> 8), (byte)left, (byte)(right >> 16), (byte)(right >> 8), (byte)right]);
+        }
+        output.AddRange(new byte[16]);
+        output.AddRange(Map(("country", Map(("iso_code", Text(country))))));
+        output.AddRange([0xAB, 0xCD, 0xEF, .. "MaxMind.com"u8.ToArray()]);
+        output.AddRange(Map(
+            ("node_count", Unsigned(6, nodes)), ("record_size", Unsigned(5, 24)), ("ip_version", Unsigned(5, 4)),
+            ("database_type", Text("Test-Country")), ("languages", [0x00, 0x04]), ("description", Map()),
+            ("binary_format_major_version", Unsigned(5, 2)), ("binary_format_minor_version", Unsigned(5, 0)),
+            ("build_epoch", [0x08, 0x02, .. BitConverter.GetBytes((ulong)DateTimeOffset.UtcNow.ToUnixTimeSeconds()).Reverse()])));
+        return [.. output];
+    }
+
+    private static byte[] Text(string text) => [(byte)(2 << 5 | text.Length), .. System.Text.Encoding.UTF8.GetBytes(text)];
+
+    private static byte[] Unsigned(int type, uint value)
+    {
+        var bytes = BitConverter.GetBytes(value).Reverse().SkipWhile(o => o == 0).ToArray();
+        return [(byte)(type << 5 | bytes.Length), .. bytes];
+    }
+
+    private static byte[] Map(params (string Key, byte[] Value)[] pairs)
+        => [(byte)(7 << 5 | pairs.Length), .. pairs.SelectMany(o => Text(o.Key).Concat(o.Value))];
 }
 
 public class AddressRangeTests
