@@ -15,7 +15,18 @@ namespace NTDLS.ReliableMessaging
         }
 
         private readonly ConcurrentDictionary<Guid, Pending> _pending = new();
+        private readonly RmHandlers _handlers = new();
         private RmConnection? _connection;
+
+        public delegate void DisconnectedEvent(RmContext context);
+
+        /// <summary>Raised when the connection closes, whichever side closed it.</summary>
+        public event DisconnectedEvent? OnDisconnected;
+
+        /// <summary>Registers every public method of the handler that takes (RmContext, notification).</summary>
+        public void AddHandler(object handler) => _handlers.Add(handler);
+
+        public bool IsConnected => _connection != null;
 
         public void Connect(string hostName, int port)
         {
@@ -26,10 +37,10 @@ namespace NTDLS.ReliableMessaging
             new Thread(() => ReceiveLoop(connection)) { IsBackground = true, Name = "RmClient receive" }.Start();
         }
 
+        /// <summary>Closes the connection; OnDisconnected is not raised for a close asked for here.</summary>
         public void Disconnect()
         {
-            _connection?.Close();
-            _connection = null;
+            Interlocked.Exchange(ref _connection, null)?.Close();
         }
 
         public void SetCryptographyProvider(IRmCryptographyProvider provider)
@@ -98,6 +109,14 @@ namespace NTDLS.ReliableMessaging
                         pending.Reply = envelope;
                         pending.Done.Set();
                     }
+                    else if (envelope.Kind == RmKind.Notification)
+                    {
+                        // Handled beside the loop, so that a handler may send queries of its own.
+                        ThreadPool.QueueUserWorkItem(_ =>
+                        {
+                            try { _handlers.Invoke(connection.Context, envelope); } catch { }
+                        });
+                    }
                 }
             }
             catch
@@ -110,6 +129,10 @@ namespace NTDLS.ReliableMessaging
                 foreach (var pending in _pending.Values)
                 {
                     pending.Done.Set();
+                }
+                if (Interlocked.CompareExchange(ref _connection, null, connection) == connection)
+                {
+                    OnDisconnected?.Invoke(connection.Context);
                 }
             }
         }

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 
 namespace NTDLS.ReliableMessaging
 {
@@ -17,7 +16,7 @@ namespace NTDLS.ReliableMessaging
         public event DisconnectedEvent? OnDisconnected;
 
         private readonly RmConfiguration _configuration;
-        private readonly ConcurrentDictionary<string, (object Handler, MethodInfo Method, Type MessageType)> _handlers = new();
+        private readonly RmHandlers _handlers = new();
         private readonly ConcurrentDictionary<Guid, RmConnection> _connections = new();
         private IRmCryptographyProvider? _cryptographyProvider;
         private TcpListener? _listener;
@@ -37,18 +36,7 @@ namespace NTDLS.ReliableMessaging
         }
 
         /// <summary>Registers every public method of the handler that takes (RmContext, message).</summary>
-        public void AddHandler(object handler)
-        {
-            foreach (var method in handler.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance))
-            {
-                var parameters = method.GetParameters();
-                if (parameters.Length == 2 && parameters[0].ParameterType == typeof(RmContext))
-                {
-                    var messageType = parameters[1].ParameterType;
-                    _handlers[messageType.FullName ?? messageType.Name] = (handler, method, messageType);
-                }
-            }
-        }
+        public void AddHandler(object handler) => _handlers.Add(handler);
 
         public void Start(int port)
         {
@@ -134,21 +122,7 @@ namespace NTDLS.ReliableMessaging
 
             try
             {
-                if (_handlers.TryGetValue(envelope.TypeName, out var handler) == false)
-                {
-                    throw new InvalidOperationException($"No handler is registered for {envelope.TypeName}.");
-                }
-
-                var message = JsonConvert.DeserializeObject(envelope.Body, handler.MessageType);
-                object? result;
-                try
-                {
-                    result = handler.Method.Invoke(handler.Handler, [connection.Context, message]);
-                }
-                catch (TargetInvocationException ex) when (ex.InnerException != null)
-                {
-                    throw ex.InnerException;
-                }
+                var result = _handlers.Invoke(connection.Context, envelope);
 
                 if (envelope.Kind == RmKind.Query)
                 {

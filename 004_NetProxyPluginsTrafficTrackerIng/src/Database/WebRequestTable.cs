@@ -31,7 +31,7 @@ internal static class WebRequestTable
         table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.EventId), typeof(Guid));
         // The values are marked as UTC, matching what AsUtc gives.
         table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ObservedUtc), typeof(DateTime)).DateTimeMode = DataSetDateTime.Utc;
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Source), typeof(string));
+        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestBatch.Source), typeof(string));
         table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Proxy), typeof(string));
         table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ListenPort), typeof(int));
         table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.IsTls), typeof(bool));
