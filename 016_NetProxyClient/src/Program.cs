@@ -11,7 +11,6 @@ namespace NetProxy.Client
             // Runs before any form is built, so every form picks up the saved language.
             Localizer.Default.SetLanguage(UISettings.Load().Language);
 
-            ApplicationConfiguration.Initialize();
             Theming.InitializeApplication();
             Application.Run(new Forms.FormMain());
         }

@@ -113,7 +113,7 @@ namespace NetProxy.Client.Forms
                     return;
                 }
 
-                settings[line[..equals].Trim()] = line[(equals + 1)..].Trim();
+                settings[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
             }
 
             // Nothing is written to the configuration until every check has passed, so a refused

@@ -58,7 +58,7 @@ namespace NetProxy.Client.Forms
             {
                 // Only predefined cultures are accepted; an unknown name throws and falls back to
                 // automatic.
-                culture = CultureInfo.GetCultureInfo(code.Trim(), true);
+                culture = CultureInfo.GetCultureInfo(code.Trim());
             }
             catch (CultureNotFoundException)
             {
