@@ -283,22 +283,22 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
             {
                 await _plugins.DisconnectingAsync(this, _disconnectReason);
             }
-
+        }
+        finally
+        {
             CloseSockets();
+        }
 
+        try
+        {
             if (_connecting)
             {
                 await _plugins.DisconnectedAsync(this, new NpDisconnectInfo(_disconnectReason,
                     DateTime.UtcNow - StartDateTime, Interlocked.Read(ref _bytesIn), Interlocked.Read(ref _bytesOut)));
             }
         }
-        catch (Exception ex)
-        {
-            Singletons.Logging.Write($"Closing connection {Id} from {_clientDisplay} failed", ex);
-        }
         finally
         {
-            CloseSockets();
             Finish();
         }
     }
