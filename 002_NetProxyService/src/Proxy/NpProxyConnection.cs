@@ -201,16 +201,9 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
     {
         try
         {
-            if (_proxy is null)
-            {
-                // A shared port: the routes either all terminate TLS (the SNI name picks the proxy) or none does
-                // (the Host header picks it).
-                if (_listener.Routes.Any(o => o.TerminatesTls) ? !await TerminateClientTlsAsync() : !await PlainAndRouteAsync())
-                {
-                    return;
-                }
-            }
-            else if (_proxy.TerminatesTls)
+            // On a shared port the routes either all terminate TLS (the SNI name picks the proxy) or none does (the
+            // Host header picks it).
+            if (_proxy?.TerminatesTls ?? _listener.Routes.Any(o => o.TerminatesTls))
             {
                 if (!await TerminateClientTlsAsync())
                 {
@@ -220,6 +213,10 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
             else
             {
                 _clientStream = _client.GetStream();
+                if (_proxy is null && !await PeekAndRouteAsync())
+                {
+                    return;
+                }
             }
 
             if (!await AdmitAsync() || !await DetectClientHttp2Async())
@@ -267,12 +264,6 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         {
             await CloseAsync();
         }
-    }
-
-    private async Task<bool> PlainAndRouteAsync()
-    {
-        _clientStream = _client.GetStream();
-        return await PeekAndRouteAsync();
     }
 
     private async Task CloseAsync()
