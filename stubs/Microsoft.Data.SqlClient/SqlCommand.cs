@@ -54,6 +54,12 @@ namespace Microsoft.Data.SqlClient
             return command;
         }
 
+        private int Execute(string text, params (string Name, object? Value)[] parameters)
+        {
+            using var command = Sqlite(text, parameters);
+            return command.ExecuteNonQuery();
+        }
+
         private string Resource() => Regex.Match(CommandText, @"@Resource\s*=\s*'([^']*)'").Groups[1].Value;
 
         private SqlResult Run()
@@ -91,11 +97,12 @@ namespace Microsoft.Data.SqlClient
                 }
                 else if (CommandText.Contains("CREATE TABLE traffic.SchemaVersion"))
                 {
-                    Sqlite("CREATE TABLE IF NOT EXISTS SchemaVersion (ScriptName TEXT NOT NULL PRIMARY KEY COLLATE NOCASE, AppliedUtc TEXT NOT NULL)").ExecuteNonQuery();
+                    Execute("CREATE TABLE IF NOT EXISTS SchemaVersion (ScriptName TEXT NOT NULL PRIMARY KEY COLLATE NOCASE, AppliedUtc TEXT NOT NULL)");
                 }
                 else if (CommandText.StartsWith("SELECT ScriptName FROM traffic.SchemaVersion"))
                 {
-                    using var reader = Sqlite("SELECT ScriptName FROM SchemaVersion").ExecuteReader();
+                    using var select = Sqlite("SELECT ScriptName FROM SchemaVersion");
+                    using var reader = select.ExecuteReader();
                     var result = new SqlResult(["ScriptName"]);
                     while (reader.Read())
                     {
@@ -105,8 +112,8 @@ namespace Microsoft.Data.SqlClient
                 }
                 else if (CommandText.StartsWith("INSERT traffic.SchemaVersion"))
                 {
-                    return new SqlResult([]) { Affected = Sqlite("INSERT INTO SchemaVersion (ScriptName, AppliedUtc) VALUES ($name, $applied)",
-                        ("$name", Parameters.ValueOf("name")), ("$applied", Text(DateTime.UtcNow))).ExecuteNonQuery() };
+                    return new SqlResult([]) { Affected = Execute("INSERT INTO SchemaVersion (ScriptName, AppliedUtc) VALUES ($name, $applied)",
+                        ("$name", Parameters.ValueOf("name")), ("$applied", Text(DateTime.UtcNow))) };
                 }
                 return new SqlResult([]);
             }
@@ -123,14 +130,14 @@ namespace Microsoft.Data.SqlClient
         private int Ingest(DataTable requests)
         {
             var columns = requests.Columns.Cast<DataColumn>().Select(o => o.ColumnName).ToList();
-            Sqlite($"CREATE TABLE IF NOT EXISTS WebRequest ({string.Join(", ", columns)}, UNIQUE (EventId))").ExecuteNonQuery();
-            Sqlite("CREATE INDEX IF NOT EXISTS IX_WebRequest_ObservedUtc ON WebRequest (ObservedUtc)").ExecuteNonQuery();
+            Execute($"CREATE TABLE IF NOT EXISTS WebRequest ({string.Join(", ", columns)}, UNIQUE (EventId))");
+            Execute("CREATE INDEX IF NOT EXISTS IX_WebRequest_ObservedUtc ON WebRequest (ObservedUtc)");
 
             int inserted = 0;
             foreach (DataRow row in requests.Rows)
             {
-                inserted += Sqlite($"INSERT OR IGNORE INTO WebRequest ({string.Join(", ", columns)}) VALUES ({string.Join(", ", columns.Select(o => "$" + o))})",
-                    columns.Select(o => ("$" + o, Value(row[o]))).ToArray()).ExecuteNonQuery();
+                inserted += Execute($"INSERT OR IGNORE INTO WebRequest ({string.Join(", ", columns)}) VALUES ({string.Join(", ", columns.Select(o => "$" + o))})",
+                    columns.Select(o => ("$" + o, Value(row[o]))).ToArray());
             }
             return inserted;
         }
@@ -147,12 +154,15 @@ namespace Microsoft.Data.SqlClient
         /// <summary>Deletes at most batchSize rows from before the cutoff; returns how many were deleted.</summary>
         private int Purge(DateTime olderThanUtc, int batchSize)
         {
-            if (Sqlite("SELECT COUNT(*) FROM sqlite_master WHERE name = 'WebRequest'").ExecuteScalar() is 0L)
+            using (var exists = Sqlite("SELECT COUNT(*) FROM sqlite_master WHERE name = 'WebRequest'"))
             {
-                return 0;
+                if (exists.ExecuteScalar() is 0L)
+                {
+                    return 0;
+                }
             }
-            return Sqlite("DELETE FROM WebRequest WHERE rowid IN (SELECT rowid FROM WebRequest WHERE ObservedUtc < $cutoff LIMIT $batch)",
-                ("$cutoff", Text(olderThanUtc)), ("$batch", batchSize)).ExecuteNonQuery();
+            return Execute("DELETE FROM WebRequest WHERE rowid IN (SELECT rowid FROM WebRequest WHERE ObservedUtc < $cutoff LIMIT $batch)",
+                ("$cutoff", Text(olderThanUtc)), ("$batch", batchSize));
         }
     }
 

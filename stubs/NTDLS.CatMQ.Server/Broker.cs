@@ -55,7 +55,7 @@ namespace NTDLS.CatMQ.Server
                     queue.Messages.Where(o => o.DeliveredTo == context.ConnectionId).ToList().ForEach(o => o.DeliveredTo = null);
                 }
             });
-            _timer = new Timer(_ => Change(() => { }), null, 1000, 1000);
+            _timer = new Timer(_ => Change(null), null, 1000, 1000);
         }
 
         public void Start(int port) => _server.Start(port);
@@ -69,21 +69,24 @@ namespace NTDLS.CatMQ.Server
         private Queue Find(string queueName)
             => _queues.TryGetValue(queueName, out var queue) ? queue : throw new InvalidOperationException($"There is no queue '{queueName}'.");
 
-        /// <summary>Makes a change, then hands out what can be handed out and saves the persistent queues.</summary>
-        private void Change(Action change)
+        /// <summary>
+        /// Makes a change (none on the timer's tick), then hands out what can be handed out and saves the persistent
+        /// queues, unless nothing changed.
+        /// </summary>
+        private void Change(Action? change)
         {
             lock (_lock)
             {
-                change();
+                change?.Invoke();
                 var now = DateTime.UtcNow;
                 foreach (var queue in _queues.Values)
                 {
                     var age = queue.Configuration.MaxMessageAge;
-                    queue.Messages.RemoveAll(o => age != null && o.DeliveredTo == null && now - o.EnqueuedUtc > age);
+                    int removed = queue.Messages.RemoveAll(o => age != null && o.DeliveredTo == null && now - o.EnqueuedUtc > age);
                     var deadAge = queue.Configuration.DeadLetterConfiguration?.MaxMessageAge;
-                    queue.DeadLetters.RemoveAll(o => deadAge != null && now - o.EnqueuedUtc > deadAge);
-                    Deliver(queue, now);
-                    if (queue.Configuration.PersistenceScheme == CMqPersistenceScheme.Persistent)
+                    removed += queue.DeadLetters.RemoveAll(o => deadAge != null && now - o.EnqueuedUtc > deadAge);
+                    bool delivered = Deliver(queue, now);
+                    if ((change != null || removed > 0 || delivered) && queue.Configuration.PersistenceScheme == CMqPersistenceScheme.Persistent)
                     {
                         File.WriteAllText(Path.Combine(_folder, queue.Configuration.QueueName + ".json"),
                             JsonSerializer.Serialize(queue, new JsonSerializerOptions { WriteIndented = true }));
@@ -92,18 +95,21 @@ namespace NTDLS.CatMQ.Server
             }
         }
 
-        private void Deliver(Queue queue, DateTime now)
+        /// <summary>Whether anything was handed out.</summary>
+        private bool Deliver(Queue queue, DateTime now)
         {
+            bool delivered = false;
             foreach (var message in queue.Messages.Where(o => o.DeliveredTo == null && o.NotBeforeUtc <= now).ToList())
             {
                 var idle = queue.Subscribers.Where(o => !queue.Messages.Any(m => m.DeliveredTo == o)).ToList();
                 if (idle.Count == 0)
                 {
-                    return;
+                    break;
                 }
                 var subscriber = idle[queue.Next++ % idle.Count];
                 message.DeliveredTo = subscriber;
                 message.Attempts++;
+                delivered = true;
                 try
                 {
                     _server.Notify(subscriber, new CMqDeliver { QueueName = queue.Configuration.QueueName, MessageId = message.Id, Body = message.Body });
@@ -114,6 +120,7 @@ namespace NTDLS.CatMQ.Server
                     message.DeliveredTo = null;
                 }
             }
+            return delivered;
         }
 
         private void Consumed(CMqConsumed result) => Change(() =>
