@@ -859,7 +859,7 @@ namespace NetProxy.Service
                     AddProxy(proxy);
 
                     // A proxy whose id matches a running one is reported to the plugins as
-                    // Updated; any other as Created. A changed proxy is not separately reported as
+                    // Changed; any other as Added. A changed proxy is not separately reported as
                     // Deleted.
                     proxy.Plugins.ProxyConfigurationChangedAsync(proxy.Info, matches.Values.Any(o => o.Configuration.Id == desired.Id) ? NpChangeKind.Changed : NpChangeKind.Added).AsTask().GetAwaiter().GetResult();
 

@@ -1,3 +1,5 @@
+// Stand-in for the maker's CatMQ message broker program (not served by any registry): starts the broker of Broker.cs
+// on a port and keeps it running until it is told to stop.
 using System.Runtime.InteropServices;
 
 namespace NTDLS.CatMQ.Server
