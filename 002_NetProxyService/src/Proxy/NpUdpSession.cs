@@ -188,7 +188,7 @@ namespace NetProxy.Service.Proxy
             }
             catch (OperationCanceledException)
             {
-                // MarkEnded keeps any reason set earlier, such as IdleTimeout or PluginClosed. The
+                // MarkEnded keeps any reason set earlier, such as IdleTimeout or ClosedByPlugin. The
                 // cancellation caused by Abort therefore does not overwrite the real reason.
                 MarkEnded(NpDisconnectReason.Aborted);
             }
@@ -307,7 +307,7 @@ namespace NetProxy.Service.Proxy
         /// <summary>
         /// The exchange on _expiring makes sure only one expiry proceeds per session. The reason is
         /// set before Abort so the cancellation that follows does not replace it with
-        /// ProxyRestarted.
+        /// Aborted.
         /// </summary>
         public async Task ExpireAsync(int seconds)
         {
@@ -505,7 +505,7 @@ namespace NetProxy.Service.Proxy
 
         /// <summary>
         /// These errors mean the endpoint cannot be reached. The endpoint is marked failed and the
-        /// session ends with EndpointRefused.
+        /// session ends with EndpointUnavailable.
         /// </summary>
         private static bool IsEndpointDown(SocketException ex) => ex.SocketErrorCode is
             SocketError.NetworkUnreachable or SocketError.ConnectionReset or SocketError.ConnectionRefused or SocketError.HostUnreachable;
