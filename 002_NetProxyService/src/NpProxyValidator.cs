@@ -112,7 +112,7 @@ namespace NetProxy.Service
             {
                 // A supplied list is matched ignoring case. Otherwise Singletons.Certificates
                 // decides.
-                var exists = certificateNames != null ? certificateNames.Any(o => o.Equals(certificate, StringComparison.OrdinalIgnoreCase)) : Singletons.Certificates.Exists(certificate);
+                var exists = certificateNames != null ? certificateNames.Any(o => string.Equals(o, certificate, StringComparison.OrdinalIgnoreCase)) : Singletons.Certificates.Exists(certificate);
                 if (!exists)
                 {
                     errors.Add($"Proxy '{which}': the TLS certificate '{certificate}' is not set up for the service (add it under Settings, Certificates).");

@@ -34,7 +34,9 @@ namespace NetProxy.Service
 
         public DateTime StartedUtc { get; } = DateTime.UtcNow;
 
-        public string ExportConfiguration()
+        /// <param name="protectSecrets">Whether the password hashes and certificate passwords go out protected, as the
+        /// configuration files keep them, for a copy that is written to this machine's disk.</param>
+        public string ExportConfiguration(bool protectSecrets = false)
         {
             var backup = new NpConfigurationBackup { ServiceVersion = typeof(NpServiceManager).Assembly.GetName().Version?.ToString(3) ?? string.Empty };
 
@@ -46,13 +48,13 @@ namespace NetProxy.Service
                 // it.
                 backup.Settings = JsonConvert.DeserializeObject<NpServiceSettings>(JsonConvert.SerializeObject(Configuration.Settings)) ?? new NpServiceSettings();
                 // The users are copied field by field while the configuration is locked. The
-                // hashes go out as they are held in memory, not in the protected form that
-                // SaveConfiguration writes to disk.
+                // hashes go out as they are held in memory unless protectSecrets asks for the
+                // protected form that SaveConfiguration writes to disk.
                 backup.Users = Configuration.Users.Collection.Select(o => new NpUser
                 {
                     Id = o.Id,
                     UserName = o.UserName,
-                    PasswordHash = o.PasswordHash,
+                    PasswordHash = protectSecrets ? SecretProtector.Protect(o.PasswordHash) ?? string.Empty : o.PasswordHash,
                     Description = o.Description
                 }).ToList();
             }
@@ -65,7 +67,7 @@ namespace NetProxy.Service
                 Name = o.Name,
                 Description = o.Description,
                 Path = o.Path,
-                Password = o.Password
+                Password = protectSecrets ? SecretProtector.Protect(o.Password) ?? string.Empty : o.Password
             }).ToList();
 
             backup.Plugins = Singletons.Plugins.GetGridItems().Select(o => new NpPluginConfiguration
@@ -140,8 +142,8 @@ namespace NetProxy.Service
             }
 
             // Names are compared trimmed and without regard to case, so "Admin" and " admin" count
-            // as the same user.
-            if (backup.Users.GroupBy(o => o.UserName.Trim(), StringComparer.CurrentCultureIgnoreCase).Any(o => o.Count() > 1))
+            // as the same user. A missing name was reported above.
+            if (backup.Users.GroupBy(o => o.UserName?.Trim(), StringComparer.CurrentCultureIgnoreCase).Any(o => o.Count() > 1))
             {
                 problems.Add("A user is listed more than once.");
             }
@@ -156,7 +158,7 @@ namespace NetProxy.Service
                 problems.Add($"Certificate '{certificate.Name}': it needs a name and a PFX file.");
             }
 
-            foreach (var duplicate in backup.Certificates.GroupBy(o => o.Name.Trim(), StringComparer.CurrentCultureIgnoreCase).Where(o => o.Count() > 1))
+            foreach (var duplicate in backup.Certificates.GroupBy(o => o.Name?.Trim(), StringComparer.CurrentCultureIgnoreCase).Where(o => o.Count() > 1))
             {
                 problems.Add($"There is more than one certificate named '{duplicate.Key}'.");
             }
@@ -166,14 +168,14 @@ namespace NetProxy.Service
                 problems.Add($"Plugin '{plugin.Name}': it needs a name and an assembly.");
             }
 
-            foreach (var duplicate in backup.Plugins.GroupBy(o => o.Name.Trim(), StringComparer.CurrentCultureIgnoreCase).Where(o => o.Count() > 1))
+            foreach (var duplicate in backup.Plugins.GroupBy(o => o.Name?.Trim(), StringComparer.CurrentCultureIgnoreCase).Where(o => o.Count() > 1))
             {
                 problems.Add($"There is more than one plugin named '{duplicate.Key}'.");
             }
 
             // The names are trimmed here because the proxy validator matches a proxy's certificate
             // against these names.
-            var certificateNames = backup.Certificates.Select(o => o.Name.Trim()).ToList();
+            var certificateNames = backup.Certificates.Select(o => o.Name?.Trim() ?? string.Empty).ToList();
             var pluginIds = backup.Plugins.Select(o => o.Id).ToHashSet();
             foreach (var proxy in backup.Proxies)
             {
@@ -181,6 +183,18 @@ namespace NetProxy.Service
                 proxy.PluginIds.RemoveAll(o => !pluginIds.Contains(o));
 
                 problems.AddRange(NpProxyValidator.Validate(proxy, backup.Proxies, certificateNames));
+            }
+
+            // The copy kept before an import has its secrets protected: they are read back as the
+            // configuration files are, and plain ones are taken as they are.
+            foreach (var user in backup.Users)
+            {
+                user.PasswordHash = SecretProtector.Unprotect(user.PasswordHash, $"the password of user '{user.UserName}'", out _) ?? string.Empty;
+            }
+
+            foreach (var certificate in backup.Certificates)
+            {
+                certificate.Password = SecretProtector.Unprotect(certificate.Password, $"the password of certificate '{certificate.Name}'", out _) ?? string.Empty;
             }
 
             return backup;
@@ -308,7 +322,7 @@ namespace NetProxy.Service
                 string path = Path.Combine(directory, $"before-import-{DateTime.Now:yyyyMMdd-HHmmss-fff}.json");
                 // This is called before anything is replaced, so the file holds the configuration
                 // that the import is about to discard.
-                File.WriteAllText(path, ExportConfiguration());
+                File.WriteAllText(path, ExportConfiguration(protectSecrets: true));
                 return path;
             }
             catch (Exception ex)

@@ -75,7 +75,7 @@ public sealed class Backend : IDisposable
                         lock (Requests) { Requests.Add(head); }
                         var body = $"{Name}\n{head}";
                         await stream.WriteAsync(Encoding.Latin1.GetBytes(
-                            $"HTTP/1.1 200 OK\r\nServer: test\r\nContent-Type: text/plain\r\nX-Backend: {Name}\r\nContent-Length: {body.Length}\r\n\r\n{body}"), _stop.Token);
+                            $"HTTP/1.1 200 OK\r\nServer: test\r\nContent-Type: text/plain\r\nX-Backend: {Name}\r\nContent-Length: {body.Length}\r\n\r\n{(head.StartsWith("HEAD ") ? "" : body)}"), _stop.Token);
                     }
                 }
             }

@@ -96,8 +96,54 @@ public class ManagementTests(ServiceFixture service)
         Assert.False(wrongVersion.Success);
         Assert.NotEmpty(wrongVersion.Problems);
 
+        var noName = client.ImportConfiguration(document.Replace("\"UserName\": \"administrator\"", "\"UserName\": null"), dryRun: true);
+        Assert.False(noName.Success);
+        Assert.NotEmpty(noName.Problems);
+
+        // The copy kept before a real import holds the password hashes protected, and can be imported to undo it.
+        var imported = client.ImportConfiguration(document);
+        Assert.True(imported.Success, string.Join("; ", imported.Problems));
+        var kept = File.ReadAllText(imported.PreviousConfigurationFile!);
+        Assert.DoesNotContain(NpConnectionOptions.HashPassword(string.Empty), kept);
+        Assert.True(client.ImportConfiguration(kept).Success);
+        service.Connect().Dispose();
+
         var reload = client.Reload(dryRun: true);
         Assert.True(reload.Success, string.Join("; ", reload.Problems));
+    }
+
+    [Fact]
+    public void HandEditedPluginAndCertificateFilesAreReloaded()
+    {
+        using var client = service.Connect();
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TestSetup.ConfigurationName);
+        var certificateFile = Path.Combine(folder, "List-NpCertificateConfiguration.json");
+        var pluginFile = Path.Combine(folder, "List-NpPluginConfiguration.json");
+        Assert.True(client.ApplyPlugin(new NpPluginConfiguration { Name = "kept", AssemblyPath = "/no/such/kept.dll" }).Success);
+        var certificates = File.Exists(certificateFile) ? File.ReadAllText(certificateFile) : "[]";
+        var plugins = File.ReadAllText(pluginFile);
+
+        // An entry without a name, beside one with a name, is reported rather than thrown.
+        File.WriteAllText(certificateFile, "[{\"Name\": \"a\", \"Path\": \"a.pfx\"}, {\"Name\": null, \"Path\": \"b.pfx\"}]");
+        File.WriteAllText(pluginFile, "[{\"Name\": \"a\", \"AssemblyPath\": \"a.dll\"}, {\"Name\": null, \"AssemblyPath\": \"b.dll\"}]");
+        var reload = client.Reload(dryRun: true);
+        Assert.Contains(reload.Problems, o => o.StartsWith("Certificate '': it needs a name"));
+        Assert.Contains(reload.Problems, o => o.StartsWith("Plugin '': it needs a name"));
+        File.WriteAllText(certificateFile, certificates);
+
+        // Two added entries that share an id each keep their own plugin.
+        var entries = System.Text.Json.Nodes.JsonNode.Parse(plugins)!.AsArray();
+        var id = Guid.NewGuid();
+        entries.Add(new System.Text.Json.Nodes.JsonObject { ["Id"] = id, ["Name"] = "twin 1", ["AssemblyPath"] = "/no/such/1.dll" });
+        entries.Add(new System.Text.Json.Nodes.JsonObject { ["Id"] = id, ["Name"] = "twin 2", ["AssemblyPath"] = "/no/such/2.dll" });
+        File.WriteAllText(pluginFile, entries.ToJsonString());
+        reload = client.Reload();
+        Assert.True(reload.Success, string.Join("; ", reload.Problems));
+        Assert.Equal(["/no/such/1.dll", "/no/such/2.dll"], client.ListPlugins().Where(o => o.Id == id).Select(o => o.AssemblyPath));
+
+        File.WriteAllText(pluginFile, plugins);
+        Assert.True(client.Reload().Success);
+        Assert.Null(client.PluginAction("kept", NpPluginAction.Delete));
     }
 
     [Fact]

@@ -113,6 +113,15 @@ public class ProxyTests(ServiceFixture service)
         Assert.Contains("X-Forwarded-For: 10.1.1.1, 127.0.0.1", response);
         Assert.Contains("X-Forwarded-Proto: http", response);
 
+        // A response to HEAD states a length but carries no body, so the next response on the connection is read as a
+        // response and gets the rules too.
+        using (var http = new HttpClient(new SocketsHttpHandler { MaxConnectionsPerServer = 1 }))
+        {
+            var url = $"http://127.0.0.1:{proxy.ListenPort}/";
+            Assert.Equal("hidden", (await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, url))).Headers.GetValues("X-Backend").Single());
+            Assert.Equal("hidden", (await http.GetAsync(url)).Headers.GetValues("X-Backend").Single());
+        }
+
         configuration.ForwardedHeaders = ForwardedHeadersMode.Replace;
         Apply(client, configuration);
         response = await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", extra: "X-Forwarded-For: 10.1.1.1\r\n"));

@@ -1,6 +1,7 @@
 using NetProxy.Library;
 using NetProxy.Library.Payloads.Routing;
 using NetProxy.Library.Utilities;
+using System.Collections.Concurrent;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -56,6 +57,7 @@ namespace NetProxy.Service.Http
         private readonly NpProxyConfiguration _configuration;
         private readonly ConnectionDirection _direction;
         private readonly NpForwardedHeaders? _forwarded;
+        private readonly ConcurrentQueue<string>? _requestVerbs;
         private readonly MemoryStream _pending = new();
 
         private ParserState _state = ParserState.Header;
@@ -71,11 +73,16 @@ namespace NetProxy.Service.Http
         /// The client address to advertise in <c>X-Forwarded-For</c>/<c>Forwarded</c>. Only the
         /// client-to-endpoint direction uses it; null disables that feature for this connection.
         /// </param>
-        public HttpStreamParser(NpProxyConfiguration configuration, ConnectionDirection direction, NpForwardedHeaders? forwarded = null)
+        /// <param name="requestVerbs">
+        /// Shared by the two parsers of one connection: the request side adds each request's method, and the response
+        /// side takes one off for each final response, so that it knows a response to HEAD has no body.
+        /// </param>
+        public HttpStreamParser(NpProxyConfiguration configuration, ConnectionDirection direction, NpForwardedHeaders? forwarded = null, ConcurrentQueue<string>? requestVerbs = null)
         {
             _configuration = configuration;
             _direction = direction;
             _forwarded = forwarded;
+            _requestVerbs = requestVerbs;
         }
 
         /// <summary>
@@ -238,11 +245,16 @@ namespace NetProxy.Service.Http
             header = HttpUtility.ApplyHttpHeaderRules(_configuration, header, headerType, verb, headerTerminator);
             output.Write(Encoding.Latin1.GetBytes(header));
 
+            if (headerType == HttpHeaderType.Request)
+            {
+                _requestVerbs?.Enqueue(verb);
+            }
+
             // _remaining is set here to the parsed Content-Length, or to 0 when there is none.
             _state = GetBodyState(header, headerType, verb, out _remaining);
         }
 
-        private static ParserState GetBodyState(string header, HttpHeaderType headerType, string verb, out long contentLength)
+        private ParserState GetBodyState(string header, HttpHeaderType headerType, string verb, out long contentLength)
         {
             contentLength = 0;
 
@@ -271,6 +283,9 @@ namespace NetProxy.Service.Http
             }
 
             var statusCode = GetResponseStatusCode(header);
+            // A final response answers the oldest request still waiting; interim ones leave it waiting.
+            var answersHead = statusCode is not (>= 100 and < 200) && _requestVerbs?.TryDequeue(out var request) == true
+                && request.Equals("HEAD", StringComparison.OrdinalIgnoreCase);
 
             // 101 hands the connection to another protocol (WebSocket, HTTP/2). There is no body
             // this parser may frame, so it ends HTTP parsing - and header rewriting - for the rest
@@ -280,10 +295,11 @@ namespace NetProxy.Service.Http
                 return ParserState.Passthrough;
             }
 
-            // 1xx interim replies (103 Early Hints is the common one), 204, and 304 are always
-            // bodiless regardless of what their headers say (RFC 7230 3.3.3 rules 1 and 2): the
-            // final message follows as a separate header block, handled on the next pass.
-            if (statusCode is >= 100 and < 200 or 204 or 304)
+            // 1xx interim replies (103 Early Hints is the common one), 204, 304 and any response
+            // to HEAD are always bodiless regardless of what their headers say (RFC 7230 3.3.3
+            // rules 1 and 2): the next message follows as a separate header block, handled on the
+            // next pass.
+            if (statusCode is >= 100 and < 200 or 204 or 304 || answersHead)
             {
                 return ParserState.Header;
             }

@@ -483,7 +483,7 @@ namespace NetProxy.Service.Plugins
                     {
                         result.Problems.Add($"Plugin '{plugin.Name}': it needs a name and an assembly.");
                     }
-                    else if (desired.Count(o => o.Name.Equals(plugin.Name, StringComparison.CurrentCultureIgnoreCase)) > 1)
+                    else if (desired.Count(o => string.Equals(o.Name, plugin.Name, StringComparison.CurrentCultureIgnoreCase)) > 1)
                     {
                         result.Problems.Add($"There is more than one plugin named '{plugin.Name}'.");
                     }
@@ -538,10 +538,10 @@ namespace NetProxy.Service.Plugins
                     replacements[existing] = await CreateAsync(plugin);
                 }
 
-                var created = new Dictionary<Guid, NpLoadedPlugin>();
+                var created = new Dictionary<NpPluginConfiguration, NpLoadedPlugin>();
                 foreach (var plugin in added)
                 {
-                    created[plugin.Id] = await CreateAsync(plugin);
+                    created[plugin] = await CreateAsync(plugin);
                 }
 
                 lock (_listLock)
@@ -549,9 +549,10 @@ namespace NetProxy.Service.Plugins
                     var rebuilt = new List<NpLoadedPlugin>();
                     foreach (var configuration in desired)
                     {
-                        // Added plugins are looked up by id. Every other entry is certain to have
-                        // a match, because an entry is either matched or added.
-                        if (created.TryGetValue(configuration.Id, out var fresh))
+                        // Added plugins are looked up by their entry, as two entries may share an
+                        // id. Every other entry is certain to have a match, because an entry is
+                        // either matched or added.
+                        if (created.TryGetValue(configuration, out var fresh))
                         {
                             rebuilt.Add(fresh);
                             continue;

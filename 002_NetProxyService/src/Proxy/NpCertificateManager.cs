@@ -586,7 +586,7 @@ namespace NetProxy.Service.Proxy
                 {
                     result.Problems.Add($"Certificate '{certificate.Name}': it needs a name and a PFX file.");
                 }
-                else if (configurations.Count(o => o.Name.Equals(certificate.Name, StringComparison.CurrentCultureIgnoreCase)) > 1)
+                else if (configurations.Count(o => string.Equals(o.Name, certificate.Name, StringComparison.CurrentCultureIgnoreCase)) > 1)
                 {
                     result.Problems.Add($"There is more than one certificate named '{certificate.Name}'.");
                 }
@@ -782,6 +782,12 @@ namespace NetProxy.Service.Proxy
             {
                 lock (_reloadLock)
                 {
+                    // An event or poll that reaches an entry after Dispose has nothing to re-arm.
+                    if (_disposed)
+                    {
+                        return;
+                    }
+
                     //Starting again with a patience of its own, so that reloading a file that is still being written cannot use up the retries before it has been given a fair settle time.
                     _retries = 0;
                     // Re-arming replaces any pending due time, so a burst of events produces one

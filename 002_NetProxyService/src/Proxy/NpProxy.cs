@@ -261,6 +261,7 @@ namespace NetProxy.Service.Proxy
 
                     // Also drops the certificates, cache and token source created by this attempt,
                     // leaving the instance as if never started.
+                    Volatile.Write(ref _isRunning, 0);
                     ReleaseResources();
                     error = ex.Message;
 
@@ -331,9 +332,18 @@ namespace NetProxy.Service.Proxy
 
             lock (_lifecycleLock)
             {
-                // Resources are released under the lifecycle lock so a Start entering at the same
-                // time cannot have its new cache or token source disposed.
-                ReleaseResources();
+                // Resources are released under the lifecycle lock, and only while the proxy is
+                // still stopped: a Start that ran while this Stop waited has put its own cache,
+                // certificates and token source in their place, and only this run's token source
+                // is left to dispose.
+                if (IsRunning)
+                {
+                    stopSource?.Dispose();
+                }
+                else
+                {
+                    ReleaseResources();
+                }
             }
             Singletons.Logging.Write(NpLogging.Severity.Debug, "Proxy '" + Configuration.Name + "' has stopped.");
 

@@ -26,6 +26,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
     private readonly TcpClient _client;
     private readonly CancellationTokenSource _abort;
     private readonly TaskCompletionSource _completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly ConcurrentQueue<string> _requestVerbs = new();
     private readonly string _clientKey;
     private readonly string _clientDisplay;
     private long _lastActivityTicks = DateTime.UtcNow.Ticks;
@@ -1168,12 +1169,14 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
             };
         }
 
-        if (hasRules is false && forwarded is null)
+        // HTTP/1 requests are read whenever any rule is on, so that the response side learns which of them were HEAD.
+        if (hasRules is false && forwarded is null
+            && (direction == ConnectionDirection.EndpointToClient || _proxy.Configuration.HttpHeaderRules.Collection.Any(o => o.Enabled) is false))
         {
             return null;
         }
 
-        return new HttpStreamParser(_proxy.Configuration, direction, forwarded);
+        return new HttpStreamParser(_proxy.Configuration, direction, forwarded, _requestVerbs);
     }
 
     private void CloseSockets()

@@ -104,9 +104,11 @@ namespace NetProxy.Service.Proxy
                 {
                     // A datagram we sent elsewhere bounced back ICMP port unreachable. Harmless for UDP.
                 }
-                catch
+                catch (Exception ex)
                 {
-                    return;
+                    // Any other failure concerns one datagram, so it is logged and the listener
+                    // goes on serving the next one.
+                    Singletons.Logging.Write($"Proxy '{_proxy.Configuration.Name}': a datagram could not be handled", ex);
                 }
             }
         }
