@@ -609,6 +609,14 @@ namespace NetProxy.Service
                 // secret is enough for LoadConfiguration to save the file again.
                 user.PasswordHash = SecretProtector.Unprotect(user.PasswordHash, $"the password of user '{user.UserName}'", out bool migrated) ?? string.Empty;
                 hasPlainTextSecrets |= migrated;
+
+                // A hash kept as it was sent, by an older version, is salted and stretched, and
+                // the file written again.
+                if (user.PasswordHash.Length > 0 && PasswordStore.IsStretched(user.PasswordHash) == false)
+                {
+                    user.PasswordHash = PasswordStore.Stretch(user.PasswordHash);
+                    hasPlainTextSecrets = true;
+                }
             }
         }
 
@@ -650,7 +658,7 @@ namespace NetProxy.Service
                 // The comparison ignores case, so a hash stored in upper-case hex still matches.
                 var emptyPassword = NpUtility.Sha256(string.Empty);
 
-                foreach (var user in Configuration.Users.Collection.Where(o => o.PasswordHash.Equals(emptyPassword, StringComparison.OrdinalIgnoreCase)))
+                foreach (var user in Configuration.Users.Collection.Where(o => PasswordStore.Verify(o.PasswordHash, emptyPassword)))
                 {
                     Singletons.Logging.Write(NpLogging.Severity.Warning, $"The management user '{user.UserName}' has an empty password. Set one in the NetProxy management console.");
                 }
@@ -1333,8 +1341,8 @@ namespace NetProxy.Service
                         {
                             return "A new user needs a password.";
                         }
-                        // The stored hash is the one the caller sent. It is not hashed again here.
-                        users.Add(new() { Id = Guid.NewGuid().ToString(), UserName = userName, PasswordHash = passwordHash, Description = description });
+                        // The hash the caller sent is kept salted and stretched.
+                        users.Add(new() { Id = Guid.NewGuid().ToString(), UserName = userName, PasswordHash = PasswordStore.Stretch(passwordHash), Description = description });
                         break;
                     }
                     case NpUserAction.SetPassword:
@@ -1347,7 +1355,7 @@ namespace NetProxy.Service
                         {
                             return "The password is required.";
                         }
-                        user.PasswordHash = passwordHash;
+                        user.PasswordHash = PasswordStore.Stretch(passwordHash);
                         break;
                     }
                     default:

@@ -60,7 +60,7 @@ namespace NetProxy.Service
             {
                 succeeded = manager.Configuration.Users.Collection.Any(o =>
                     o.UserName.Trim().Equals(userName, StringComparison.CurrentCultureIgnoreCase)
-                    && o.PasswordHash.Equals(query.PasswordHash, StringComparison.OrdinalIgnoreCase));
+                    && PasswordStore.Verify(o.PasswordHash, query.PasswordHash));
             }
 
             if (succeeded)

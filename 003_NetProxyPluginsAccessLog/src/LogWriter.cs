@@ -79,8 +79,20 @@ internal sealed class LogWriter : IDisposable
                     Append(line);
                 }
                 // Flushing once the queue runs dry keeps the file current without a flush on every
-                // line.
-                _writer?.Flush();
+                // line. A failed flush is handled like a failed line.
+                try
+                {
+                    _writer?.Flush();
+                }
+                catch (Exception ex)
+                {
+                    if (Interlocked.Increment(ref _dropped) == 1)
+                    {
+                        _warn("A line could not be written to the access log: " + ex.GetBaseException().Message);
+                    }
+                    try { _writer?.Dispose(); } catch { }
+                    _writer = null;
+                }
                 // Returns false only after Stop completes the queue and every line has been read.
                 if (!await reader.WaitToReadAsync())
                 {
@@ -109,12 +121,12 @@ internal sealed class LogWriter : IDisposable
         catch (Exception ex)
         {
             // Only the first failure is reported; the writer is then dropped so the next line
-            // tries to open the file again.
+            // tries to open the file again. Disposing flushes, which can fail again.
             if (Interlocked.Increment(ref _dropped) == 1)
             {
                 _warn("A line could not be written to the access log: " + ex.GetBaseException().Message);
             }
-            _writer?.Dispose();
+            try { _writer?.Dispose(); } catch { }
             _writer = null;
         }
     }
@@ -175,9 +187,13 @@ internal sealed class LogWriter : IDisposable
         _ = _queue.Writer.TryComplete();
         try
         {
-            // Waiting is bounded; a worker still running after the wait keeps going while the
-            // writer is disposed beneath it.
-            _ = _worker?.Wait(wait);
+            // Waiting is bounded; a worker still running after the wait keeps going, and closes
+            // the file itself once it has written the rest.
+            if (_worker?.Wait(wait) == false)
+            {
+                _ = _worker.ContinueWith(_ => _writer?.Dispose());
+                return;
+            }
         }
         catch
         {

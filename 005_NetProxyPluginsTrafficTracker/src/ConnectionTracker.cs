@@ -60,27 +60,29 @@ namespace NetProxy.Plugins.TrafficTracker
                 // Requests still waiting at close are emitted with no status, duration or response
                 // size, not lost.
                 while (_pending.TryDequeue(out var pending))
-                    _emit(pending.Record);
+                    if (pending.Record is not null)
+                        _emit(pending.Record);
             }
         }
 
         private bool OnRequest(HttpHead head)
         {
             var record = Build(head);
-            if (record is null)
-                return false; // ignored path/host: keep the pipeline and emit nothing
-
             if (!_settings.RecordResponses)
             {
-                _emit(record);
+                if (record is not null) // ignored path/host: keep the pipeline and emit nothing
+                    _emit(record);
                 return false;
             }
 
+            // An ignored request waits too, with no record, so its response is still told apart
+            // from the next one and a HEAD response's length is not taken for a body.
             _pending.Enqueue(new Pending(record, Stopwatch.GetTimestamp(), head.Method == "HEAD"));
             // Past 64 waiting requests the oldest is emitted without a response, so a stream of
             // unanswered requests cannot grow the queue without limit.
             while (_pending.Count > MaxPending)
-                _emit(_pending.Dequeue().Record); // no response is coming; do not hold it forever
+                if (_pending.Dequeue().Record is { } oldest)
+                    _emit(oldest); // no response is coming; do not hold it forever
             return false;
         }
 
@@ -97,6 +99,8 @@ namespace NetProxy.Plugins.TrafficTracker
 
             var pending = _pending.Dequeue();
             var record = pending.Record;
+            if (record is null)
+                return pending.IsHead; // the answer to an ignored request
             record.StatusCode = status;
             // Elapsed time is capped at int.MaxValue before the cast, so a request waiting about
             // 25 days cannot wrap to a negative duration.
@@ -243,6 +247,6 @@ namespace NetProxy.Plugins.TrafficTracker
         private static string? LimitOrNull(string? value, int length) =>
             value is null ? null : Limit(value, length);
 
-        private sealed record Pending(WebRequestRecord Record, long ReceivedTimestamp, bool IsHead);
+        private sealed record Pending(WebRequestRecord? Record, long ReceivedTimestamp, bool IsHead);
     }
 }

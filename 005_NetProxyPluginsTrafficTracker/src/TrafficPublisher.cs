@@ -116,6 +116,9 @@ namespace NetProxy.Plugins.TrafficTracker
                 catch (Exception ex)
                 {
                     _log($"The queue '{_settings.Queue}' could not be made: {ex.GetBaseException().Message}", true);
+                    // Dropping the connection has the connect loop make it again, and this try
+                    // again with it.
+                    _client.Disconnect(false);
                 }
             });
         }
@@ -160,7 +163,9 @@ namespace NetProxy.Plugins.TrafficTracker
                                 break;
                         }
                     }
-                    catch (OperationCanceledException) when (!_stop.IsCancellationRequested) { }
+                    // A Stop while the batch fills still sends what was taken from the channel,
+                    // which the final flush cannot see.
+                    catch (OperationCanceledException) { }
 
                     await SendAsync(batch);
                     LogProgress();

@@ -112,7 +112,7 @@ public sealed class TrafficTrackerPlugin : NpPlugin
     /// <summary>Only web proxies are tracked, plus TCP proxies when TCP tracking is explicitly switched on.</summary>
     private bool IsTracked(INpConnection connection)
     {
-        // Auto proxies are tracked only when TCP tracking is switched on; every other kind of
+        // TCP proxies are tracked only when TCP tracking is switched on; every other kind of
         // traffic is never tracked.
         return connection.Proxy.Traffic switch
         {

@@ -123,9 +123,9 @@ public sealed class CachePlugin : NpPlugin
                                        && state.Methods.TryPeek(out var method) && method == "HEAD",
                     onMessageEnd: () =>
                     {
-                        // A 1xx answer also ends here, yet the request it belongs to is still
-                        // waiting; Outstanding is floored at zero so a stray answer cannot push it
-                        // negative and open the cache early.
+                        // A 1xx answer does not end here (the parser waits for the final head), as
+                        // the request it belongs to is still waiting; Outstanding is floored at zero
+                        // so a stray answer cannot push it negative and open the cache early.
                         state.Methods.TryDequeue(out _);
                         state.Outstanding = Math.Max(0, state.Outstanding - 1);
                     });

@@ -83,7 +83,7 @@ internal sealed class CachePolicy
         var host = ExchangeTracker.NormalizeHost(request.Host) ?? string.Empty;
         var path = request.Path;
         if (Hosts.Count > 0 && !Hosts.Any(o => o.StartsWith("*.")
-                                                   ? host.EndsWith(o[1..], StringComparison.Ordinal)
+                                                   ? host.EndsWith(o[1..], StringComparison.Ordinal) || host == o[2..]
                                                    : host == o)) return null;
         if (Paths.Count > 0 && !Paths.Any(o => path.StartsWith(o, StringComparison.OrdinalIgnoreCase))) return null;
         if (ExcludePaths.Any(o => path.StartsWith(o, StringComparison.OrdinalIgnoreCase))) return null;

@@ -29,8 +29,8 @@ namespace NetProxy.ClientApi
         public string PasswordHash { get; set; } = string.Empty;
 
         /// <summary>
-        /// Hashes a password the same way the service and its configuration tools store one, for
-        /// creating a user or filling in <see cref="PasswordHash"/>.
+        /// Hashes a password the way the service expects it sent, for creating a user or filling in
+        /// <see cref="PasswordHash"/>; the service keeps it salted and stretched.
         /// </summary>
         public static string HashPassword(string password) => NpUtility.Sha256(password);
     }

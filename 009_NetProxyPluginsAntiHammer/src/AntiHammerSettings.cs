@@ -94,8 +94,9 @@ public sealed class AntiHammerSettings
     public static AntiHammerSettings From(IReadOnlyDictionary<string, string> settings, out List<string> problems)
     {
         problems = new List<string>();
-        // Setting names are matched without regard to case.
-        var found = new Dictionary<string, string>(settings, StringComparer.OrdinalIgnoreCase);
+        // Setting names are matched without regard to case; of two that differ only in case, the
+        // first is used.
+        var found = new Dictionary<string, string>(settings.DistinctBy(o => o.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
         var errors = problems;
 
         // A missing or blank value quietly takes the fallback; only text that is there and out of

@@ -76,11 +76,12 @@ internal sealed class BanList
     public void Purge()
     {
         var now = _clock.GetUtcNow().UtcDateTime;
-        // Removing while enumerating is allowed on a ConcurrentDictionary.
+        // Removing while enumerating is allowed on a ConcurrentDictionary. Only the entry seen is
+        // removed, not a new ban made for the address meanwhile.
         foreach (var entry in _entries)
             if (now - entry.Value.ExpiresUtc > _settings.OffenceMemory)
             {
-                _entries.TryRemove(entry.Key, out _);
+                _entries.TryRemove(entry);
                 Interlocked.Exchange(ref _dirty, 1);
             }
     }

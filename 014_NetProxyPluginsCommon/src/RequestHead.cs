@@ -371,19 +371,24 @@ internal sealed class RequestReader
 	private static bool LooksLikeRequestStart(ReadOnlySpan<byte> data)
 	{
 		int space = data.IndexOf((byte)' ');
-		// The method is 3 to 12 letters long, and at least one byte must follow the space so the
-		// check on the target can read it.
-		if(space < 3 || space > 12 || space + 1 >= data.Length)
+		// The method is 3 to 12 letters long. Until its space and the byte after it have come,
+		// what there is of it is judged, and the rest is waited for.
+		int method = space < 0 ? data.Length : space;
+		if(method > 12 || (space >= 0 && space < 3))
 		{
 			return false;
 		}
-		for(int i = 0; i < space; i++)
+		for(int i = 0; i < method; i++)
 		{
 			byte b = data[i];
 			if(b is < (byte)'A' or > (byte)'Z') // methods are upper case
 			{
 				return false;
 			}
+		}
+		if(space < 0 || space + 1 >= data.Length)
+		{
+			return true;
 		}
 		byte after = data[space + 1];
 		return after is (byte)'/' or (byte)'*' or (byte)'H' or (byte)'h'; // a path, an asterisk, or an absolute address

@@ -62,6 +62,8 @@ public class ManagementTests(ServiceFixture service)
         Assert.Null(client.AddUser("operator", "first"));
         Assert.NotNull(client.AddUser("OPERATOR", "again"));
         using (service.Connect("operator", "first")) { }
+        // What the service keeps is not the hash that logs in.
+        Assert.NotEqual(NpConnectionOptions.HashPassword("first"), client.ListUsers().Single(o => o.UserName == "operator").PasswordHash, StringComparer.OrdinalIgnoreCase);
 
         Assert.Null(client.SetPassword("operator", "second"));
         Assert.ThrowsAny<Exception>(() => service.Connect("operator", "first"));

@@ -2,6 +2,8 @@ using NetProxy.ClientApi;
 using NetProxy.Library;
 using NetProxy.Library.Payloads;
 using NetProxy.Library.Payloads.Routing;
+using System.Net;
+using System.Net.Sockets;
 
 namespace NetProxy.Tests;
 
@@ -77,11 +79,16 @@ public class PluginTests(ServiceFixture service)
     {
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
-        var plugin = AddPlugin(client, "006_NetProxyPluginsCache", "Cache", new());
+        var plugin = AddPlugin(client, "006_NetProxyPluginsCache", "Cache", new() { ["Hosts"] = "*.site" });
         var proxy = HttpProxy(client, plugin, backend.Port);
 
         var first = await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/cached"));
-        var second = await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/cached"));
+        // The second request's head comes in two reads, its first byte alone.
+        using var split = new TcpClient();
+        await split.ConnectAsync(IPAddress.Loopback, proxy.ListenPort);
+        await split.GetStream().WriteAsync("G"u8.ToArray());
+        await Task.Delay(200);
+        var second = await Net.ExchangeAsync(split.GetStream(), Net.Get("site", "/cached")[1..]);
 
         Assert.DoesNotContain("X-Cache: HIT", first);
         Assert.Contains("X-Cache: HIT", second);

@@ -30,6 +30,7 @@ public sealed class TrafficSubscriber : BackgroundService
     /// here; a stop while a batch is written gives NotConsumed.
     /// </summary>
     private CancellationToken _stopping;
+    private volatile bool _subscribed;
 
     /// <summary>
     /// Creates the subscriber.
@@ -124,23 +125,30 @@ public sealed class TrafficSubscriber : BackgroundService
         /// </summary>
         _ = Task.Run(async () =>
         {
-            try
+            // Tried again until it works: a connection that stays up gives no other chance.
+            while (!_stopping.IsCancellationRequested)
             {
-                // The queue is made on every connection, reconnections included.
-                client.CreateQueue(TrafficQueue.CreateConfiguration(_options.Queue));
-
-                /// <summary>
-                /// The subscription is only made on the first connection.
-                /// </summary>
-                if (!isReconnect)
+                try
                 {
-                    await client.SubscribeAsync(_options.Queue, OnBatchAsync);
-                    _logger.LogInformation("Subscribed to the queue {Queue}.", _options.Queue);
+                    // The queue is made on every connection, reconnections included.
+                    client.CreateQueue(TrafficQueue.CreateConfiguration(_options.Queue));
+
+                    /// <summary>
+                    /// The subscription is only made once, and the client keeps it over reconnections.
+                    /// </summary>
+                    if (!_subscribed)
+                    {
+                        await client.SubscribeAsync(_options.Queue, OnBatchAsync);
+                        _subscribed = true;
+                        _logger.LogInformation("Subscribed to the queue {Queue}.", _options.Queue);
+                    }
+                    return;
                 }
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Could not subscribe to the queue {Queue}.", _options.Queue);
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Could not subscribe to the queue {Queue}. Trying again in {Seconds} seconds.", _options.Queue, _retryDelay.TotalSeconds);
+                    await DelayAsync(_stopping);
+                }
             }
         });
     }

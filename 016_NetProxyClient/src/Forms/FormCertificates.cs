@@ -68,11 +68,10 @@ namespace NetProxy.Client.Forms
         }
 
         /// <summary>
-        /// The selected bundle, or null when none is.
+        /// The selected bundle, or null when none is. Each row carries its own, so a grid sorted by a
+        /// column header still gives the one shown.
         /// </summary>
-        private NpCertificateGridItem? Selected =>
-            dataGridViewCertificates.CurrentRow == null || dataGridViewCertificates.CurrentRow.Index >= _certificates.Count
-                ? null : _certificates[dataGridViewCertificates.CurrentRow.Index];
+        private NpCertificateGridItem? Selected => dataGridViewCertificates.CurrentRow?.Tag as NpCertificateGridItem;
 
         /// <summary>
         /// Re-reads the grid from the engine and selects the given bundle.
@@ -86,9 +85,17 @@ namespace NetProxy.Client.Forms
             }
 
             // Sorting by name, ignoring case in the current culture, keeps the order stable
-            // between refreshes, which the row-to-list index mapping relies on.
-            _certificates = _messageClient.Query(new QueryCertificateList())
-                .Collection.OrderBy(o => o.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+            // between refreshes. A failed query is reported like every other query here.
+            try
+            {
+                _certificates = _messageClient.Query(new QueryCertificateList())
+                    .Collection.OrderBy(o => o.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.GetBaseException().Message, "NetProxy", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
 
             // All rows are rebuilt each time, so any colour or tooltip from the previous load is
             // dropped with them.
@@ -105,6 +112,7 @@ namespace NetProxy.Client.Forms
                     item.IsLoaded ? item.Subject : $"{StaticLocalizer.Localize("Not loaded")}: {item.Error}");
 
                 var row = dataGridViewCertificates.Rows[index];
+                row.Tag = item;
                 // A loaded bundle shows its subject in the tooltip, an unloaded one shows its load
                 // error; null becomes an empty tooltip.
                 row.Cells[ColumnSubject.Index].ToolTipText = item.IsLoaded ? item.Subject ?? string.Empty : item.Error ?? string.Empty;

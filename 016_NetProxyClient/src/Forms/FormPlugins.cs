@@ -66,23 +66,28 @@ namespace NetProxy.Client.Forms
         }
 
         /// <summary>
-        /// Row i of the grid always shows _plugins[i], because RefreshList replaces the list and
-        /// then adds one row per item in the same order. The Count check returns null for any row
-        /// with no backing item rather than letting the index run past the list.
+        /// Each row carries the plugin it shows, so a grid sorted by a column header still gives the
+        /// one shown; a row with no backing item gives null.
         /// </summary>
-        private NpPluginGridItem? Selected
-            => dataGridViewPlugins.CurrentRow != null && dataGridViewPlugins.CurrentRow.Index < _plugins.Count
-                ? _plugins[dataGridViewPlugins.CurrentRow.Index] : null;
+        private NpPluginGridItem? Selected => dataGridViewPlugins.CurrentRow?.Tag as NpPluginGridItem;
 
         private void RefreshList(Guid? select = null)
         {
             // The design-time constructor leaves the client null.
             if (_messageClient == null) return;
 
-            var reply = _messageClient.Query(new QueryPluginList());
+            QueryPluginListReply reply;
+            try
+            {
+                reply = _messageClient.Query(new QueryPluginList());
+            }
+            catch (Exception ex)
+            {
+                // A failed query is reported like every other query here.
+                MessageBox.Show(ex.GetBaseException().Message, "NetProxy", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
 
-            // The list is replaced before the rows are rebuilt, so Selected never indexes into
-            // stale data.
             _plugins = reply.Collection;
 
             dataGridViewPlugins.Rows.Clear();
@@ -102,6 +107,7 @@ namespace NetProxy.Client.Forms
                     plugin.Enabled ? StaticLocalizer.Localize("Yes") : StaticLocalizer.Localize("No"),
                     status, plugin.PluginName, plugin.PluginVersion, plugin.AssemblyPath);
 
+                dataGridViewPlugins.Rows[rowIndex].Tag = plugin;
                 dataGridViewPlugins.Rows[rowIndex].Cells[ColumnStatus.Index].ToolTipText = status;
                 dataGridViewPlugins.Rows[rowIndex].Cells[ColumnPlugin.Index].ToolTipText = plugin.PluginDescription;
 

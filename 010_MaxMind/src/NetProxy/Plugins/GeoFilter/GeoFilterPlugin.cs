@@ -108,7 +108,7 @@ public sealed class GeoFilterPlugin : NpPlugin
         }
 
         // A lookup given directly may carry ASNs, so the warning is only for loaded files.
-        if (_policy.DenyAsns.Count + _policy.AllowAsns.Count > 0 && _asnFile is null && _lookup is null)
+        if (_policy.DenyAsns.Count + _policy.AllowAsns.Count > 0 && _asnFile is null && (_load is not null || _lookup is null))
             options.Problems.Add("DenyAsns and AllowAsns need an AsnDatabase, so they do nothing.");
 
         if (_policy.HasRules && _lookup is null && !_trusted.Any)
@@ -317,7 +317,7 @@ public sealed class GeoFilterPlugin : NpPlugin
             IGeoLookup? previous;
             lock (_lookupLock)
             {
-                // A connection may be using the previous lookup at this moment, so it is not closed under it.
+                // A connection may be using the previous lookup at this moment, so it is closed a minute later, not under it.
                 previous = _lookup;
                 _lookup = replacement;
             }
@@ -325,7 +325,8 @@ public sealed class GeoFilterPlugin : NpPlugin
             // The stamp is stored even on failure, so a broken file is not read again every
             // minute, only once it changes.
             _loadedStamp = stamp;
-            (previous as IDisposable)?.Dispose();
+            if (previous is IDisposable old)
+                _ = Task.Delay(TimeSpan.FromMinutes(1)).ContinueWith(_ => old.Dispose());
             if (!first && replacement is not null)
                 Host.Log(NpPluginLogLevel.Information, "The geo databases changed and are loaded again.");
         }
