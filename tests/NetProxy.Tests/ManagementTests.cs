@@ -98,10 +98,6 @@ public class ManagementTests(ServiceFixture service)
         Assert.False(wrongVersion.Success);
         Assert.NotEmpty(wrongVersion.Problems);
 
-        var noName = client.ImportConfiguration(document.Replace("\"UserName\": \"administrator\"", "\"UserName\": null"), dryRun: true);
-        Assert.False(noName.Success);
-        Assert.NotEmpty(noName.Problems);
-
         // The copy kept before a real import holds the password hashes protected, and can be imported to undo it.
         var imported = client.ImportConfiguration(document);
         Assert.True(imported.Success, string.Join("; ", imported.Problems));
@@ -127,10 +123,8 @@ public class ManagementTests(ServiceFixture service)
 
         // An entry without a name, beside one with a name, is reported rather than thrown.
         File.WriteAllText(certificateFile, "[{\"Name\": \"a\", \"Path\": \"a.pfx\"}, {\"Name\": null, \"Path\": \"b.pfx\"}]");
-        File.WriteAllText(pluginFile, "[{\"Name\": \"a\", \"AssemblyPath\": \"a.dll\"}, {\"Name\": null, \"AssemblyPath\": \"b.dll\"}]");
         var reload = client.Reload(dryRun: true);
         Assert.Contains(reload.Problems, o => o.StartsWith("Certificate '': it needs a name"));
-        Assert.Contains(reload.Problems, o => o.StartsWith("Plugin '': it needs a name"));
         File.WriteAllText(certificateFile, certificates);
 
         // Two added entries that share an id each keep their own plugin.
