@@ -235,7 +235,7 @@ public class PluginTests(ServiceFixture service)
             }
         });
 
-        var plugin = AddPlugin(client, "001_NetProxyPluginsAlerts", "Alerts", new()
+        var plugin = AddPlugin(client, "NetProxy.Plugins.Alerts", "Alerts", new()
         {
             ["NotifyOnStart"] = "true",
             ["Webhook.Url"] = $"http://127.0.0.1:{((System.Net.IPEndPoint)hook.LocalEndpoint).Port}/hook",

@@ -101,7 +101,7 @@ public sealed class AlertsPlugin : NpPlugin
                         settings.Text( "Smtp.Password" ),
                         from,
                         recipients,
-                        tls ), _mail! ) );
+                        tls ), _mail ) );
                 }
                 catch( FormatException ex )
                 {
@@ -113,24 +113,24 @@ public sealed class AlertsPlugin : NpPlugin
         // Problems are logged after every setting is read, so one start shows all of them at once.
         foreach( string problem in settings.Problems )
         {
-            Host.Log( NetProxy.PluginApi.NpPluginLogLevel.Warning, problem );
+            Host.Log( NpPluginLogLevel.Warning, problem );
         }
 
         // The dispatcher is made and started even with no channels, so Tell calls always have
         // somewhere to go.
         _dispatcher = new AlertDispatcher( channels, "NetProxy on " + _source, window, _clock, ( warn, text ) =>
         {
-            Host.Log( warn ? NetProxy.PluginApi.NpPluginLogLevel.Warning : NetProxy.PluginApi.NpPluginLogLevel.Information, text );
+            Host.Log( warn ? NpPluginLogLevel.Warning : NpPluginLogLevel.Information, text );
         } );
         _dispatcher.Start();
         if( channels.Count == 0 )
         {
-            Host.Log( NetProxy.PluginApi.NpPluginLogLevel.Warning,
+            Host.Log( NpPluginLogLevel.Warning,
                       "No place to send alerts to is set: set Discord.Url, Slack.Url, Webhook.Url or Smtp.Host, Smtp.From and Smtp.To." );
         }
         else
         {
-            Host.Log( NetProxy.PluginApi.NpPluginLogLevel.Information, "Alerts go to " + string.Join( ", ", channels.Select( each => each.Name ) ) + "." );
+            Host.Log( NpPluginLogLevel.Information, "Alerts go to " + string.Join( ", ", channels.Select( each => each.Name ) ) + "." );
             if( settings.Flag( "NotifyOnStart", false ) )
             {
                 Tell( "start", AlertSeverity.Information, "NetProxy started", "The Alerts plug-in is running on " + _source + "." );
@@ -160,8 +160,7 @@ public sealed class AlertsPlugin : NpPlugin
             return null;
         }
 
-        Uri? address;
-        if( Uri.TryCreate( value, UriKind.Absolute, out address ) && ( address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps ) )
+        if( Uri.TryCreate( value, UriKind.Absolute, out Uri? address ) && ( address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps ) )
         {
             return value;
         }

@@ -1,5 +1,4 @@
 using System.Threading.Channels;
-using NetProxy.Plugins.Common;
 
 namespace NetProxy.Plugins.Alerts;
 
