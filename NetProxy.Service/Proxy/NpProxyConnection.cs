@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using NetProxy.Library;
 using NetProxy.Library.Payloads;
 using NetProxy.Library.Payloads.Routing;
@@ -150,13 +152,13 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
     /// None and null both read as "no TLS", so plain connections show an empty column rather than
     /// "None".
     /// </summary>
-    private static string FormatTls(System.Security.Authentication.SslProtocols? protocol)  =>
+    private static string FormatTls(SslProtocols? protocol)  =>
         protocol switch
         {
             null => string.Empty,
-            System.Security.Authentication.SslProtocols.None => string.Empty,
-            System.Security.Authentication.SslProtocols.Tls13 => "TLS 1.3",
-            System.Security.Authentication.SslProtocols.Tls12 => "TLS 1.2",
+            SslProtocols.None => string.Empty,
+            SslProtocols.Tls13 => "TLS 1.3",
+            SslProtocols.Tls12 => "TLS 1.2",
             _ => protocol.ToString() ?? string.Empty
         };
 
@@ -400,7 +402,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
             _clientIsHttp2 = ssl.NegotiatedApplicationProtocol == SslApplicationProtocol.Http2;
             return true;
         }
-        catch (System.Security.Authentication.AuthenticationException ex)
+        catch (AuthenticationException ex)
         {
             Singletons.Logging.Write(NpLogging.Severity.Warning, $"TLS handshake with {_clientDisplay} failed on proxy '{ProxyName}': {ex.InnerException?.Message ?? ex.Message}");
             return false;
@@ -422,10 +424,10 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         // A proxy fixed at accept time wins; otherwise the SNI name picks one among the listener's
         // routes. Throwing here fails the handshake instead of serving a wrong certificate.
         var proxy = _proxy ?? NpHostRouter.Match(_listener.Routes, serverName)
-            ?? throw new System.Security.Authentication.AuthenticationException($"No proxy on this port answers to the host name '{serverName}'.");
+            ?? throw new AuthenticationException($"No proxy on this port answers to the host name '{serverName}'.");
 
         var certificate = proxy.GetCertificate(serverName)
-            ?? throw new System.Security.Authentication.AuthenticationException($"Proxy '{proxy.Configuration.Name}' has no certificate for the host name '{serverName}'.");
+            ?? throw new AuthenticationException($"Proxy '{proxy.Configuration.Name}' has no certificate for the host name '{serverName}'.");
 
         // The proxy is set only after a certificate is found, so a failed handshake leaves no
         // proxy chosen.
@@ -439,8 +441,8 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
                 ? new List<SslApplicationProtocol> { SslApplicationProtocol.Http2, SslApplicationProtocol.Http11 }
                 : new List<SslApplicationProtocol> { SslApplicationProtocol.Http11 },
             ClientCertificateRequired = false,
-            EnabledSslProtocols = System.Security.Authentication.SslProtocols.None,
-            CertificateRevocationCheckMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck,
+            EnabledSslProtocols = SslProtocols.None,
+            CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
         };
     }
 
@@ -809,16 +811,16 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
 
             if (_clientIsHttp2 && ssl.NegotiatedApplicationProtocol != SslApplicationProtocol.Http2)
             {
-                throw new System.Security.Authentication.AuthenticationException("The client is using HTTP/2 but the endpoint did not agree to it. Turn off [Allow HTTP/2] on the proxy, or enable HTTP/2 on the endpoint.");
+                throw new AuthenticationException("The client is using HTTP/2 but the endpoint did not agree to it. Turn off [Allow HTTP/2] on the proxy, or enable HTTP/2 on the endpoint.");
             }
 
             return ssl;
         }
-        catch (System.Security.Authentication.AuthenticationException ex) when (_clientIsHttp2 && ex.Message.Contains("did not agree") is false)
+        catch (AuthenticationException ex) when (_clientIsHttp2 && ex.Message.Contains("did not agree") is false)
         {
             ssl.Dispose();
 
-            throw new System.Security.Authentication.AuthenticationException($"The client is using HTTP/2 and the TLS handshake with the endpoint failed. This usually means the endpoint does not support HTTP/2. ({ex.InnerException?.Message ?? ex.Message})", ex);
+            throw new AuthenticationException($"The client is using HTTP/2 and the TLS handshake with the endpoint failed. This usually means the endpoint does not support HTTP/2. ({ex.InnerException?.Message ?? ex.Message})", ex);
         }
         catch
         {

@@ -63,7 +63,7 @@ namespace NetProxy.Service.Proxy
             {
                 // Bounds a reverse lookup that would otherwise hang, so it does not linger in the
                 // background
-                using var timeout = new System.Threading.CancellationTokenSource(_lookupTimeout);
+                using var timeout = new CancellationTokenSource(_lookupTimeout);
 
                 var entry = await Dns.GetHostEntryAsync(address, timeout.Token);
 

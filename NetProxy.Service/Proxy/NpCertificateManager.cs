@@ -45,7 +45,7 @@ namespace NetProxy.Service.Proxy
         /// a caller must not hold _lock when it starts.
         /// </summary>
         private readonly object _saveLock = new();
-        private System.Threading.Timer? _pollTimer;
+        private Timer? _pollTimer;
 
         private List<Entry> _entries = [];
         private Dictionary<string, Entry> _byName = new(StringComparer.OrdinalIgnoreCase);
@@ -191,7 +191,7 @@ namespace NetProxy.Service.Proxy
             // Any earlier timer is disposed first, so calling Start again does not leave two
             // timers polling.
             _pollTimer?.Dispose();
-            _pollTimer = new System.Threading.Timer(_ => Poll(), null, _pollTime, _pollTime);
+            _pollTimer = new Timer(_ => Poll(), null, _pollTime, _pollTime);
         }
 
         private static Dictionary<string, Entry> Index(IEnumerable<Entry> entries)
@@ -760,7 +760,7 @@ namespace NetProxy.Service.Proxy
 
                 // The timer is created disarmed. Only Changed arms it, and each new change pushes
                 // the load back by the settle time.
-                _settleTimer = new Timer(_ => Reload(), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                _settleTimer = new Timer(_ => Reload(), null, Timeout.Infinite, Timeout.Infinite);
             }
 
             /// <summary>
@@ -792,7 +792,7 @@ namespace NetProxy.Service.Proxy
                     _retries = 0;
                     // Re-arming replaces any pending due time, so a burst of events produces one
                     // reload, made 3 seconds after the last event.
-                    _settleTimer?.Change(_settleTime, System.Threading.Timeout.InfiniteTimeSpan);
+                    _settleTimer?.Change(_settleTime, Timeout.InfiniteTimeSpan);
                 }
             }
 
@@ -830,7 +830,7 @@ namespace NetProxy.Service.Proxy
                     //The file may not be finished being written. Retried with patience rather than given up on - an error is shown when the certificate is not there at all, but a proxy that works and starts failing is much worse.
                     if (_retries++ < MaxRetries)
                     {
-                        _settleTimer?.Change(_retryTime, System.Threading.Timeout.InfiniteTimeSpan);
+                        _settleTimer?.Change(_retryTime, Timeout.InfiniteTimeSpan);
                         return;
                     }
 

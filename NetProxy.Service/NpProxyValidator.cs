@@ -1,6 +1,7 @@
 using NetProxy.Library;
 using NetProxy.Library.Payloads.Routing;
 using NetProxy.Service.Proxy;
+using System.Net;
 
 namespace NetProxy.Service
 {
@@ -54,7 +55,7 @@ namespace NetProxy.Service
                     {
                         address = address[1..^1];
                     }
-                    if (!System.Net.IPAddress.TryParse(address, out _))
+                    if (!IPAddress.TryParse(address, out _))
                     {
                         errors.Add($"Proxy '{which}': '{binding.Address}' is not a valid IPv4 or IPv6 address.");
                     }

@@ -2,6 +2,7 @@ using NetProxy.Library;
 using NetProxy.Library.Payloads.Routing;
 using NetProxy.Library.Utilities;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -369,8 +370,8 @@ namespace NetProxy.Service.Http
             {
                 case ParserState.ChunkSize:
                     // Chunk extensions (";name=value") follow the size and are ignored.
-                    if (!long.TryParse(line.Split(';')[0].Trim(), System.Globalization.NumberStyles.AllowHexSpecifier,
-                            System.Globalization.CultureInfo.InvariantCulture, out var size) || size < 0)
+                    if (!long.TryParse(line.Split(';')[0].Trim(), NumberStyles.AllowHexSpecifier,
+                            CultureInfo.InvariantCulture, out var size) || size < 0)
                     {
                         BeginPassthrough(output: null, $"Malformed chunked encoding (bad chunk size) on proxy '{_configuration.Name}'.");
                         return;

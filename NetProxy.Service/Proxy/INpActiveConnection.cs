@@ -1,3 +1,5 @@
+using NetProxy.Library.Payloads;
+
 namespace NetProxy.Service.Proxy
 {
     /// <summary>
@@ -9,14 +11,14 @@ namespace NetProxy.Service.Proxy
         /// <summary>
         /// Identity used to track and address the connection.
         /// </summary>
-        System.Guid Id { get; }
+        Guid Id { get; }
 
         /// <summary>
         /// Completes when the connection's work ends, including after Abort.
         /// </summary>
-        System.Threading.Tasks.Task Completion { get; }
+        Task Completion { get; }
 
-        NetProxy.Library.Payloads.NpConnectionGridItem GetGridItem();
+        NpConnectionGridItem GetGridItem();
 
         void Abort();
     }

@@ -232,9 +232,9 @@ namespace NetProxy.Service.Proxy
         /// Opens a UDP socket associated with an address.  Dual-mode is used where the
         /// platform has IPv6, otherwise an IPv4 socket
         /// </summary>
-        public static async Task<Socket> ConnectUdpAsync(string host, int port, TimeSpan timeout, System.Threading.CancellationToken cancellationToken)
+        public static async Task<Socket> ConnectUdpAsync(string host, int port, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            using var timeoutSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             // Linked to the caller's token, so either the caller's cancellation or the timeout
             // stops the lookup and connect
@@ -316,9 +316,9 @@ namespace NetProxy.Service.Proxy
         /// Connects to a host name or address, trying each resolved address in turn and
         /// giving up after the supplied timeout
         /// </summary>
-        public static async Task<TcpClient> ConnectAsync(string host, int port, TimeSpan timeout, System.Threading.CancellationToken cancellationToken)
+        public static async Task<TcpClient> ConnectAsync(string host, int port, TimeSpan timeout, CancellationToken cancellationToken)
         {
-            using var timeoutSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
             timeoutSource.CancelAfter(timeout);
 

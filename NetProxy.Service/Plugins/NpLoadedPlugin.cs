@@ -1,4 +1,5 @@
 using NetProxy.Library.Payloads.Routing;
+using NetProxy.Library.Utilities;
 using NetProxy.PluginApi;
 using System.Reflection;
 
@@ -82,10 +83,10 @@ namespace NetProxy.Service.Plugins
             // Any level not listed here, including values outside the enum, is logged as an error.
             var severity = level switch
             {
-                NpPluginLogLevel.Verbose => NetProxy.Library.Utilities.NpLogging.Severity.Verbose,
-                NpPluginLogLevel.Information => NetProxy.Library.Utilities.NpLogging.Severity.Info,
-                NpPluginLogLevel.Warning => NetProxy.Library.Utilities.NpLogging.Severity.Warning,
-                _ => NetProxy.Library.Utilities.NpLogging.Severity.Error,
+                NpPluginLogLevel.Verbose => NpLogging.Severity.Verbose,
+                NpPluginLogLevel.Information => NpLogging.Severity.Info,
+                NpPluginLogLevel.Warning => NpLogging.Severity.Warning,
+                _ => NpLogging.Severity.Error,
             };
 
             Singletons.Logging.Write(severity, $"[Plugin '{Configuration.Name}'] {message}");
@@ -185,7 +186,7 @@ namespace NetProxy.Service.Plugins
             catch (Exception ex)
             {
                 LoadError = ex.GetBaseException().Message;
-                Singletons.Logging.Write(NetProxy.Library.Utilities.NpLogging.Severity.Warning,
+                Singletons.Logging.Write(NpLogging.Severity.Warning,
                     $"Plugin '{Configuration.Name}' could not be loaded: {LoadError}");
 
                 // Unload also drops a context that was created before the failure, so a failed
@@ -212,7 +213,7 @@ namespace NetProxy.Service.Plugins
             catch (Exception ex)
             {
                 LoadError = $"The plug-in failed to start: {ex.GetBaseException().Message}";
-                Singletons.Logging.Write(NetProxy.Library.Utilities.NpLogging.Severity.Warning,
+                Singletons.Logging.Write(NpLogging.Severity.Warning,
                     $"Plugin '{Configuration.Name}': {LoadError}");
                 Unload();
             }
@@ -330,7 +331,7 @@ namespace NetProxy.Service.Plugins
             if (now - last >= _failureLogInterval.Ticks
                 && Interlocked.CompareExchange(ref _lastFailureLogTicks, now, last) == last)
             {
-                Singletons.Logging.Write(NetProxy.Library.Utilities.NpLogging.Severity.Warning,
+                Singletons.Logging.Write(NpLogging.Severity.Warning,
                     $"Plugin '{Configuration.Name}' failed in {hook}: {problem}.");
             }
         }

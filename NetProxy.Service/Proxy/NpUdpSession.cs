@@ -1,4 +1,5 @@
 using NetProxy.Library.Payloads;
+using NetProxy.Library.Payloads.Routing;
 using NetProxy.Library.Utilities;
 using NetProxy.PluginApi;
 using NetProxy.Service.Plugins;
@@ -325,7 +326,7 @@ namespace NetProxy.Service.Proxy
         private async Task<bool> ConnectToEndpointAsync()
         {
             var failures = new List<string>();
-            foreach (NetProxy.Library.Payloads.Routing.NpEndpoint endpoint in _proxy.GetEndpointAttemptOrder(_clientKey))
+            foreach (NpEndpoint endpoint in _proxy.GetEndpointAttemptOrder(_clientKey))
             {
                 // Cancellation is checked before each attempt so a shutdown does not go on to try
                 // the remaining endpoints.
