@@ -65,7 +65,7 @@ public class PluginTests(ServiceFixture service)
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
         var directory = Directory.CreateTempSubdirectory().FullName;
-        var plugin = AddPlugin(client, "003_NetProxyPluginsAccessLog", "AccessLog", new() { ["Directory"] = directory });
+        var plugin = AddPlugin(client, "NetProxy.Plugins.AccessLog", "AccessLog", new() { ["Directory"] = directory });
         var proxy = HttpProxy(client, plugin, backend.Port);
 
         await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/page?x=1", "User-Agent: tester\r\nReferer: http://from/\r\n"));

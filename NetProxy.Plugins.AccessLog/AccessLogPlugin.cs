@@ -1,3 +1,4 @@
+using System.Net;
 using NetProxy.PluginApi;
 using NetProxy.Plugins.Common;
 
@@ -169,7 +170,7 @@ public sealed class AccessLogPlugin : NpPlugin
         return ValueTask.CompletedTask;
     }
 
-    /// <summary>HTTP and SOCKS traffic is logged, raw TCP traffic only when that is asked for.</summary>
+    /// <summary>HTTP and HTTPS traffic is logged, raw TCP traffic only when that is asked for.</summary>
     private bool IsLogged(INpConnection connection)
     {
         return connection.Proxy.Traffic switch
@@ -185,7 +186,7 @@ public sealed class AccessLogPlugin : NpPlugin
     {
         // A client address that is not an IP address is written as it is, with no forwarding
         // headers looked at.
-        return !AddressRange.TryParseAddress(connection.ClientAddress, out System.Net.IPAddress? from)
+        return !AddressRange.TryParseAddress(connection.ClientAddress, out IPAddress? from)
             ? connection.ClientAddress
             : _trusted.Client(from, head.Header("CF-Connecting-IP"), head.Header("X-Forwarded-For")).ToString();
     }
