@@ -3,6 +3,7 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using NetProxy.Plugins.TrafficTracker.Ingestion.Database;
 
 namespace NetProxy.Plugins.TrafficTracker.Ingestion.Commands
 {
@@ -80,7 +81,7 @@ namespace NetProxy.Plugins.TrafficTracker.Ingestion.Commands
         {
             // Each attempt rebuilds the table and opens a fresh connection, so a retry does not
             // reuse state from the failed attempt.
-            using var table = Database.WebRequestTable.Build(command.Source, command.Requests);
+            using var table = WebRequestTable.Build(command.Source, command.Requests);
 
             await using var connection = new SqlConnection(_options.Value.ConnectionString);
             await connection.OpenAsync(cancellationToken);
@@ -89,7 +90,7 @@ namespace NetProxy.Plugins.TrafficTracker.Ingestion.Commands
             // batch size; it is only logged.
             var inserted = await connection.ExecuteScalarAsync<int>(new CommandDefinition(
                 "traffic.IngestWebRequests",
-                new { Requests = table.AsTableValuedParameter("traffic.WebRequestTableType") },
+                new { Requests = table.AsTableValuedParameter(WebRequestTable.TypeName) },
                 commandType: CommandType.StoredProcedure,
                 commandTimeout: 120,
                 cancellationToken: cancellationToken));

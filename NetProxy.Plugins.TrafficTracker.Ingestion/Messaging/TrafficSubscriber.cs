@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -187,7 +188,7 @@ public sealed class TrafficSubscriber : BackgroundService
             return CMqConsumeResult.Consumed();
         }
         catch (OperationCanceledException) { return CMqConsumeResult.NotConsumed(); }
-        catch (Microsoft.Data.SqlClient.SqlException ex) when (IngestWebRequestsHandler.IsTransient(ex) || !IsDataError(ex))
+        catch (SqlException ex) when (IngestWebRequestsHandler.IsTransient(ex) || !IsDataError(ex))
         {
             /// <summary>
             /// The error is not with the data of the batch,
@@ -197,7 +198,7 @@ public sealed class TrafficSubscriber : BackgroundService
             // Deferring waits 30 seconds, longer than the 5 seconds the startup retries wait.
             return CMqConsumeResult.Defer(TimeSpan.FromSeconds(30));
         }
-        catch (Microsoft.Data.SqlClient.SqlException ex)
+        catch (SqlException ex)
         {
             /// <summary>
             /// The batch was not accepted, and left unread it would block everything
@@ -218,7 +219,7 @@ public sealed class TrafficSubscriber : BackgroundService
     /// <summary>
     /// Whether a database error is with the data itself, and so will never clear up.
     /// </summary>
-    internal static bool IsDataError(Microsoft.Data.SqlClient.SqlException ex) => ex.Number switch
+    internal static bool IsDataError(SqlException ex) => ex.Number switch
     {
         220 or 245 or 515 or 547 or 2628 or 8115 or 8152 => true,
         _ => false

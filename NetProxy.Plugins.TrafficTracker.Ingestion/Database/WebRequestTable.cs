@@ -1,6 +1,8 @@
 using System.Data;
 using System.Security.Cryptography;
 using System.Text;
+using NetProxy.Plugins.Common.TrafficTracker;
+using NetProxy.Plugins.TrafficTracker.Ingestion.UserAgents;
 
 namespace NetProxy.Plugins.TrafficTracker.Ingestion.Database;
 
@@ -20,7 +22,7 @@ internal static class WebRequestTable
     /// <param name="source">The proxy the requests arrived from.</param>
     /// <param name="requests">The requests to load.</param>
     /// <returns>The rows, with the user agent already classified.</returns>
-    public static DataTable Build(string source, IEnumerable<Common.TrafficTracker.WebRequestRecord> requests)
+    public static DataTable Build(string source, IEnumerable<WebRequestRecord> requests)
     {
         DataTable table = new();
 
@@ -28,40 +30,40 @@ internal static class WebRequestTable
         /// The order of the columns has to be the order they are in 'traffic.WebRequestTableType',
         /// as a table value parameter is matched up by position and not by name.
         /// </summary>
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.EventId), typeof(Guid));
+        table.Columns.Add(nameof(WebRequestRecord.EventId), typeof(Guid));
         // The values are marked as UTC, matching what AsUtc gives.
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ObservedUtc), typeof(DateTime)).DateTimeMode = DataSetDateTime.Utc;
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestBatch.Source), typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Proxy), typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ListenPort), typeof(int));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.IsTls), typeof(bool));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Host), typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Method), typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Path), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.ObservedUtc), typeof(DateTime)).DateTimeMode = DataSetDateTime.Utc;
+        table.Columns.Add(nameof(WebRequestBatch.Source), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.Proxy), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.ListenPort), typeof(int));
+        table.Columns.Add(nameof(WebRequestRecord.IsTls), typeof(bool));
+        table.Columns.Add(nameof(WebRequestRecord.Host), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.Method), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.Path), typeof(string));
         table.Columns.Add("PathHash", typeof(byte[]));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Query), typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.HttpVersion), typeof(byte));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ClientAddress), typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.UserAgent), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.Query), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.HttpVersion), typeof(byte));
+        table.Columns.Add(nameof(WebRequestRecord.ClientAddress), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.UserAgent), typeof(string));
         table.Columns.Add("UserAgentHash", typeof(byte[]));
-        table.Columns.Add(nameof(UserAgents.UserAgentInfo.Browser), typeof(string));
-        table.Columns.Add(nameof(UserAgents.UserAgentInfo.OperatingSystem), typeof(string));
-        table.Columns.Add(nameof(UserAgents.UserAgentInfo.DeviceType), typeof(string));
-        table.Columns.Add(nameof(UserAgents.UserAgentInfo.IsBot), typeof(bool));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.Referrer), typeof(string));
+        table.Columns.Add(nameof(UserAgentInfo.Browser), typeof(string));
+        table.Columns.Add(nameof(UserAgentInfo.OperatingSystem), typeof(string));
+        table.Columns.Add(nameof(UserAgentInfo.DeviceType), typeof(string));
+        table.Columns.Add(nameof(UserAgentInfo.IsBot), typeof(bool));
+        table.Columns.Add(nameof(WebRequestRecord.Referrer), typeof(string));
         table.Columns.Add("ReferrerHash", typeof(byte[]));
         table.Columns.Add("ReferrerHost", typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ContentType), typeof(string));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.StatusCode), typeof(short));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.RequestBytes), typeof(long));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ResponseBytes), typeof(long));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.DurationMs), typeof(int));
-        table.Columns.Add(nameof(Common.TrafficTracker.WebRequestRecord.ConnectionId), typeof(Guid));
+        table.Columns.Add(nameof(WebRequestRecord.ContentType), typeof(string));
+        table.Columns.Add(nameof(WebRequestRecord.StatusCode), typeof(short));
+        table.Columns.Add(nameof(WebRequestRecord.RequestBytes), typeof(long));
+        table.Columns.Add(nameof(WebRequestRecord.ResponseBytes), typeof(long));
+        table.Columns.Add(nameof(WebRequestRecord.DurationMs), typeof(int));
+        table.Columns.Add(nameof(WebRequestRecord.ConnectionId), typeof(Guid));
 
         // The source is the same for the whole batch, so it is worked out once.
         string sourceOrUnknown = Limit(Fallback(source, "(unknown)"), 128);
 
-        foreach (Common.TrafficTracker.WebRequestRecord record in requests)
+        foreach (WebRequestRecord record in requests)
         {
             // The fallback and the limit come before the hash, so the hash is of the path as it is
             // stored.
@@ -70,7 +72,7 @@ internal static class WebRequestTable
             // the hash.
             string? userAgent = string.IsNullOrWhiteSpace(record.UserAgent) ? null : Limit(record.UserAgent, 1024);
             string? referrer = string.IsNullOrWhiteSpace(record.Referrer) ? null : Limit(record.Referrer, 2048);
-            UserAgents.UserAgentInfo? classified = userAgent == null ? null : UserAgents.UserAgentClassifier.Classify(userAgent);
+            UserAgentInfo? classified = userAgent == null ? null : UserAgentClassifier.Classify(userAgent);
 
             table.Rows.Add(
                 record.EventId,
