@@ -1,3 +1,5 @@
+using NetProxy.Plugins.Common.TrafficTracker;
+
 namespace NetProxy.Plugins.TrafficTracker.Ingestion;
 
 /// <summary>
@@ -20,12 +22,12 @@ public sealed class IngestionOptions
 	/// <summary>
 	/// The port of the message queue broker.
 	/// </summary>
-	public int MqPort { get; set; } = 45784;
+	public int MqPort { get; set; } = TrafficQueue.DefaultPort;
 
 	/// <summary>
 	/// The queue the traffic summaries are published to.
 	/// </summary>
-	public string Queue { get; set; } = "NetProxy.Traffic";
+	public string Queue { get; set; } = TrafficQueue.DefaultName;
 
 	/// <summary>
 	/// Whether the database which the connection string names is created
