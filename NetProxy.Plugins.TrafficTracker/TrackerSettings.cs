@@ -1,4 +1,6 @@
 using System.Linq;
+using NetProxy.Plugins.Common.TrafficTracker;
+using NTDLS.CatMQ.Shared;
 
 namespace NetProxy.Plugins.TrafficTracker
 {
@@ -8,8 +10,8 @@ namespace NetProxy.Plugins.TrafficTracker
     public sealed class TrackerSettings
     {
         public string MqHost { get; init; } = "localhost";
-        public int MqPort { get; init; } = 45784;
-        public string Queue { get; init; } = "NetProxy.Traffic";
+        public int MqPort { get; init; } = TrafficQueue.DefaultPort;
+        public string Queue { get; init; } = TrafficQueue.DefaultName;
         public string Source { get; init; } = Environment.MachineName;
 
         public int BatchSize { get; init; } = 200;
@@ -78,19 +80,19 @@ namespace NetProxy.Plugins.TrafficTracker
                     : Array.Empty<string>();
             }
 
-            string queue = Text("Mq.Queue", "NetProxy.Traffic");
+            string queue = Text("Mq.Queue", TrafficQueue.DefaultName);
             // An invalid queue name is replaced by the default and reported, so the publisher
             // always has a name it can use.
-            if (!NTDLS.CatMQ.Shared.CMqQueueConfiguration.IsValidQueueName(queue))
+            if (!CMqQueueConfiguration.IsValidQueueName(queue))
             {
-                problems.Add($"'{queue}' is not a valid queue name, so {"NetProxy.Traffic"} is used.");
-                queue = "NetProxy.Traffic";
+                problems.Add($"'{queue}' is not a valid queue name, so {TrafficQueue.DefaultName} is used.");
+                queue = TrafficQueue.DefaultName;
             }
 
             return new TrackerSettings
             {
                 MqHost = Text("Mq.Host", "localhost"),
-                MqPort = Number("Mq.Port", 45784, 1, 65535),
+                MqPort = Number("Mq.Port", TrafficQueue.DefaultPort, 1, 65535),
                 Queue = queue,
                 Source = Text("Source", Environment.MachineName),
 

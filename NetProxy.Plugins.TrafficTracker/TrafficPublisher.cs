@@ -100,7 +100,7 @@ namespace NetProxy.Plugins.TrafficTracker
         private void OnConnected(bool isReconnect)
         {
             _log(isReconnect
-                ? $"Reconnected to the message queue."
+                ? "Reconnected to the message queue."
                 : $"Connected to the message queue at {_settings.MqHost}:{_settings.MqPort}.", false);
 
             // Off the library's own thread: queue creation is a round-trip.

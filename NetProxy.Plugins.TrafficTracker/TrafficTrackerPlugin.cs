@@ -99,7 +99,7 @@ public sealed class TrafficTrackerPlugin : NpPlugin
                 // Finish runs before the state entry is removed, so the tracker can still complete
                 // its work while the connection is closing.
                 tracker.Finish();
-                ((IDictionary<string, object>)connection.State).Remove(StateKey);
+                connection.State.Remove(StateKey);
             }
         }
         catch (Exception exception)
