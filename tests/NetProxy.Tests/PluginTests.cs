@@ -79,7 +79,7 @@ public class PluginTests(ServiceFixture service)
     {
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
-        var plugin = AddPlugin(client, "006_NetProxyPluginsCache", "Cache", new() { ["Hosts"] = "*.site" });
+        var plugin = AddPlugin(client, "NetProxy.Plugins.Cache", "Cache", new() { ["Hosts"] = "*.site" });
         var proxy = HttpProxy(client, plugin, backend.Port);
 
         var first = await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/cached"));

@@ -276,10 +276,9 @@ public sealed class CachePlugin : NpPlugin
         var body      = response.Body;
         var all       = new byte[headBytes.Length + body.Length];
         var position = 0;
-        ((ReadOnlySpan<byte>) headBytes.AsSpan()).CopyTo(all.AsSpan(position, headBytes.Length));
+        headBytes.AsSpan().CopyTo(all.AsSpan(position, headBytes.Length));
         position += headBytes.Length;
-        ((ReadOnlySpan<byte>) body.AsSpan()).CopyTo(all.AsSpan(position, body.Length));
-        position += body.Length;
+        body.AsSpan().CopyTo(all.AsSpan(position, body.Length));
         return all;
     }
 
