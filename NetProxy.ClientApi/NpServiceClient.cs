@@ -4,6 +4,7 @@ using NetProxy.Library.Payloads.ReliableMessages.Notifications;
 using NetProxy.Library.Payloads.ReliableMessages.Queries;
 using NetProxy.Library.Payloads.Routing;
 using NetProxy.Library.Utilities;
+using Newtonsoft.Json;
 using NTDLS.ReliableMessaging;
 using NTDLS.SecureKeyExchange;
 
@@ -26,8 +27,6 @@ namespace NetProxy.ClientApi
         // Negotiates a shared key, switches the connection to encryption with it, then sends login.
         public static RmClient ConnectRaw(string server, int port, string userName, string passwordHash, string? badLoginMessage = null)
         {
-            ManagementCryptographyProvider cryptographyProvider;
-
             var client = new RmClient();
 
             try
@@ -36,11 +35,11 @@ namespace NetProxy.ClientApi
 
                 var keyExchange = new CompoundNegotiator();
 
-                var keyExchangeToken = keyExchange.GenerateNegotiationToken((int)Math.Ceiling(32d));
+                var keyExchangeToken = keyExchange.GenerateNegotiationToken(32);
                 var keyExchangeResult = client.Query(new QueryRequestKeyExchange(keyExchangeToken));
                 keyExchange.ApplyNegotiationResponseToken(keyExchangeResult.NegotiationToken);
 
-                cryptographyProvider = new ManagementCryptographyProvider(keyExchange.SharedSecret);
+                var cryptographyProvider = new ManagementCryptographyProvider(keyExchange.SharedSecret);
 
                 client.Query(new QueryApplyCryptography(), () =>
                 {
@@ -94,9 +93,9 @@ namespace NetProxy.ClientApi
 
         public List<string> GetLog(int lines, out string? message)
         {
-            var query = _client.Query(new QueryLogTail { Lines = lines });
-            message = query.Message;
-            return query.Lines;
+            var reply = _client.Query(new QueryLogTail { Lines = lines });
+            message = reply.Message;
+            return reply.Lines;
         }
 
         #endregion
@@ -106,12 +105,12 @@ namespace NetProxy.ClientApi
         // The service's whole configuration as a JSON document.
         public string ExportConfiguration()
         {
-            var query = _client.Query(new QueryExportConfiguration());
-            if (string.IsNullOrEmpty(query.Document))
+            var reply = _client.Query(new QueryExportConfiguration());
+            if (string.IsNullOrEmpty(reply.Document))
             {
-                throw new InvalidOperationException(query.Message ?? "The service did not return its configuration.");
+                throw new InvalidOperationException(reply.Message ?? "The service did not return its configuration.");
             }
-            return query.Document;
+            return reply.Document;
         }
 
         // Sends a JSON configuration document to the service; with dryRun it is only validated.
@@ -152,15 +151,15 @@ namespace NetProxy.ClientApi
 
         public string? DeleteCertificate(string name)
         {
-            var query = _client.Query(new QueryCertificateAction
+            var reply = _client.Query(new QueryCertificateAction
             {
                 Name = name,
                 Action = NpCertificateAction.Delete
             });
 
-            if (query.Success == false)
+            if (reply.Success == false)
             {
-                return query.Message ?? "The service did not do it.";
+                return reply.Message ?? "The service did not do it.";
             }
 
             return null;
@@ -286,15 +285,15 @@ namespace NetProxy.ClientApi
                 hostName.Host = NpHostMatcher.Normalize(hostName.Host) ?? string.Empty;
             }
 
-            return Newtonsoft.Json.JsonConvert.SerializeObject(x) == Newtonsoft.Json.JsonConvert.SerializeObject(y);
+            return JsonConvert.SerializeObject(x) == JsonConvert.SerializeObject(y);
         }
 
         public string? ProxyAction(string name, NpProxyAction action)
         {
-            var query = _client.Query(new QueryProxyAction { Name = name, Action = action });
-            if (query.Success == false)
+            var reply = _client.Query(new QueryProxyAction { Name = name, Action = action });
+            if (reply.Success == false)
             {
-                return query.Message ?? "The service did not do it.";
+                return reply.Message ?? "The service did not do it.";
             }
             return null;
         }
@@ -323,7 +322,7 @@ namespace NetProxy.ClientApi
 
         private string? UserAction(NpUserAction action, string userName, string password, string description)
         {
-            var query = _client.Query(new QueryUserAction
+            var reply = _client.Query(new QueryUserAction
             {
                 Action = action,
                 UserName = userName,
@@ -331,9 +330,9 @@ namespace NetProxy.ClientApi
                 Description = description
             });
 
-            if (query.Success == false)
+            if (reply.Success == false)
             {
-                return query.Message ?? "The service did not do it.";
+                return reply.Message ?? "The service did not do it.";
             }
 
             return null;
@@ -351,10 +350,10 @@ namespace NetProxy.ClientApi
 
         public string? PluginAction(string name, NpPluginAction action)
         {
-            var query = _client.Query(new QueryPluginAction { Name = name, Action = action });
-            if (query.Success == false)
+            var reply = _client.Query(new QueryPluginAction { Name = name, Action = action });
+            if (reply.Success == false)
             {
-                return query.Message ?? "The service did not do it.";
+                return reply.Message ?? "The service did not do it.";
             }
             return null;
         }
