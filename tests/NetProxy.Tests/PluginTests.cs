@@ -101,7 +101,7 @@ public class PluginTests(ServiceFixture service)
     {
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
-        var plugin = AddPlugin(client, "008_NetProxyPluginsSecurityHeaders", "SecurityHeaders", new());
+        var plugin = AddPlugin(client, "NetProxy.Plugins.SecurityHeaders", "SecurityHeaders", new());
         var proxy = HttpProxy(client, plugin, backend.Port);
 
         var response = await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site"));

@@ -29,58 +29,58 @@ public sealed class SecurityHeadersPlugin : NpPlugin
     /// </summary>
     public override ValueTask OnServiceStartingAsync(CancellationToken cancellationToken)
     {
-        var read = new SettingsReader(Host.Settings);
+        var settings = new SettingsReader(Host.Settings);
 
-        _onlyIfMissing = read.Flag("OnlyIfMissing", true);
-        _remove = read.Has("RemoveHeaders")
-            ? read.List("RemoveHeaders")
+        _onlyIfMissing = settings.Flag("OnlyIfMissing", true);
+        _remove = settings.Has("RemoveHeaders")
+            ? settings.List("RemoveHeaders")
             : new List<string> { "Server", "X-Powered-By", "X-AspNet-Version", "X-AspNetMvc-Version" };
 
         _rules = new List<Rule>();
 
-        if (read.Flag("ContentTypeOptions", true))
-            Add(read, "X-Content-Type-Options", "nosniff", false);
+        if (settings.Flag("ContentTypeOptions", true))
+            Add(settings, "X-Content-Type-Options", "nosniff", false);
 
-        Add(read, "Referrer-Policy", read.Text("ReferrerPolicy", "strict-origin-when-cross-origin"), false);
+        Add(settings, "Referrer-Policy", settings.Text("ReferrerPolicy", "strict-origin-when-cross-origin"), false);
 
         // The range is 0 to 63072000 seconds, two years; 0 leaves the header out.
-        int hstsSeconds = read.Number("HstsSeconds", 0, 0, 63072000);
+        int hstsSeconds = settings.Number("HstsSeconds", 0, 0, 63072000);
         if (hstsSeconds > 0)
         {
-            bool subDomains = read.Flag("HstsIncludeSubDomains", false);
-            bool preload = read.Flag("HstsPreload", false);
-            Add(read, "Strict-Transport-Security",
+            bool subDomains = settings.Flag("HstsIncludeSubDomains", false);
+            bool preload = settings.Flag("HstsPreload", false);
+            Add(settings, "Strict-Transport-Security",
                 $"max-age={hstsSeconds}{(subDomains ? "; includeSubDomains" : string.Empty)}{(preload ? "; preload" : string.Empty)}",
                 true);
         }
 
-        Add(read, "X-Frame-Options", read.Text("FrameOptions"), false);
-        Add(read, "Content-Security-Policy", read.Text("ContentSecurityPolicy"), false);
-        Add(read, "Permissions-Policy", read.Text("PermissionsPolicy"), false);
-        Add(read, "Cross-Origin-Opener-Policy", read.Text("CrossOriginOpenerPolicy"), false);
+        Add(settings, "X-Frame-Options", settings.Text("FrameOptions"), false);
+        Add(settings, "Content-Security-Policy", settings.Text("ContentSecurityPolicy"), false);
+        Add(settings, "Permissions-Policy", settings.Text("PermissionsPolicy"), false);
+        Add(settings, "Cross-Origin-Opener-Policy", settings.Text("CrossOriginOpenerPolicy"), false);
 
-        foreach (var (numberText, header) in read.Numbered("Header"))
+        foreach (var (numberText, header) in settings.Numbered("Header"))
         {
             // A colon at position 0 means an empty name, so it is refused too; the value may
             // itself hold colons, since only the first splits.
             int colon = header.IndexOf(':');
             if (colon <= 0)
             {
-                read.Problems.Add($"{numberText} is left out: a header is 'Name: value'.");
+                settings.Problems.Add($"{numberText} is left out: a header is 'Name: value'.");
                 continue;
             }
 
-            Add(read, header[..colon].Trim(), header[(colon + 1)..].Trim(), false);
+            Add(settings, header[..colon].Trim(), header[(colon + 1)..].Trim(), false);
         }
 
         // The list is copied first because entries are removed from it inside the loop.
         foreach (string badName in _remove.Where(o => !HeaderName.IsMatch(o)).ToList())
         {
-            read.Problems.Add($"'{badName}' in the setting RemoveHeaders is not a header name, so it is left out.");
+            settings.Problems.Add($"'{badName}' in the setting RemoveHeaders is not a header name, so it is left out.");
             _remove.Remove(badName);
         }
 
-        foreach (string problem in read.Problems)
+        foreach (string problem in settings.Problems)
             Host.Log(NpPluginLogLevel.Warning, problem);
 
         Host.Log(NpPluginLogLevel.Information,
@@ -182,8 +182,7 @@ public sealed class SecurityHeadersPlugin : NpPlugin
 
     private static bool IsHttp(INpConnection connection)
     {
-        var traffic = connection.Proxy.Traffic;
-        return traffic is NpTrafficKind.Http or NpTrafficKind.Https;
+        return connection.Proxy.Traffic is NpTrafficKind.Http or NpTrafficKind.Https;
     }
 
     /// <summary>Gets a connection's state, making it when it has none.</summary>
