@@ -155,7 +155,7 @@ public class PluginTests(ServiceFixture service)
     {
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
-        var plugin = AddPlugin(client, "009_NetProxyPluginsAntiHammer", "AntiHammer", new() { ["LogOnly"] = "false", ["AllowPrivate"] = "false" });
+        var plugin = AddPlugin(client, "NetProxy.Plugins.AntiHammer", "AntiHammer", new() { ["LogOnly"] = "false", ["AllowPrivate"] = "false" });
         var proxy = HttpProxy(client, plugin, backend.Port);
 
         Assert.StartsWith("HTTP/1.1 200", await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site", "/.env")));

@@ -136,7 +136,7 @@ public sealed class AntiHammerSettings
 
         var allow = List("Allow");
         var trusted = List("TrustedProxies");
-        var settingsValue = new AntiHammerSettings
+        return new AntiHammerSettings
         {
             LogOnly = Flag("LogOnly", true),
             BanMinutes = Number("BanMinutes", 60, 1, 525600),
@@ -158,8 +158,6 @@ public sealed class AntiHammerSettings
             _allowRanges = Ranges(allow, "Allow", errors, includeCloudflare: false),
             _trustedRanges = Ranges(trusted, "TrustedProxies", errors, includeCloudflare: true)
         };
-
-        return settingsValue;
     }
 
     /// <summary>The Cloudflare network can be named instead of all its ranges.</summary>

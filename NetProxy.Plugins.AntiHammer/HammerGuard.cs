@@ -1,4 +1,5 @@
 using System.Net;
+using NetProxy.Plugins.Common;
 
 namespace NetProxy.Plugins.AntiHammer;
 
@@ -34,13 +35,13 @@ internal sealed class HammerGuard
     public BanEntry? FindBan(IPAddress address)
     {
         if (_settings.IsAllowed(address)) return null;
-        return Bans.GetActive(Common.AddressRange.KeyOf(address));
+        return Bans.GetActive(AddressRange.KeyOf(address));
     }
 
     /// <summary>Counts a connection. The ban it draws, or null.</summary>
     public BanEntry? CountConnection(IPAddress address)
     {
-        var key = Common.AddressRange.KeyOf(address);
+        var key = AddressRange.KeyOf(address);
         var window = TimeSpan.FromSeconds(_settings.ConnectionWindowSeconds);
         // The count includes this connection, so MaxConnections connections in the window pass and
         // the next one bans.
@@ -54,7 +55,7 @@ internal sealed class HammerGuard
     /// <summary>Counts a request. The ban it draws, or null.</summary>
     public BanEntry? CountRequest(IPAddress address, string target)
     {
-        var key = Common.AddressRange.KeyOf(address);
+        var key = AddressRange.KeyOf(address);
         var path = PathOf(target);
 
         // Probes are checked first so a scanner's ban names the probe. A probe that does not ban

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using NetProxy.PluginApi;
 using NetProxy.Plugins.Common;
 
@@ -127,7 +128,7 @@ public sealed class AntiHammerPlugin : NpPlugin
             // add to its count or bank another offence.
             var standing = _guard.FindBan(address);
             if (standing is not null)
-                return ValueTask.FromResult(Turn(standing));
+                return ValueTask.FromResult(TurnAway(standing));
 
             // Returns a new ban only on the connection that crosses the limit; that one is
             // announced, and later ones hit FindBan.
@@ -135,7 +136,7 @@ public sealed class AntiHammerPlugin : NpPlugin
             if (caught is not null)
             {
                 Announce(caught, address, connection, null);
-                return ValueTask.FromResult(Turn(caught));
+                return ValueTask.FromResult(TurnAway(caught));
             }
         }
         catch (Exception ex)
@@ -193,8 +194,8 @@ public sealed class AntiHammerPlugin : NpPlugin
                     if (standing is not null)
                         Announce(standing, client, connection, request);
                 }
-                // In log-only mode Turn allows, so the request goes on after the ban is announced.
-                if (standing is null || Turn(standing).Allowed)
+                // In log-only mode TurnAway allows, so the request goes on after the ban is announced.
+                if (standing is null || TurnAway(standing).Allowed)
                     continue;
 
                 // A trusted proxy's connection carries other clients, so it is kept open unless a
@@ -242,7 +243,7 @@ public sealed class AntiHammerPlugin : NpPlugin
     /// Counts a refusal against the ban and the report; in log-only mode nothing is counted and the
     /// request is let through.
     /// </summary>
-    private NpVerdict Turn(BanEntry ban)
+    private NpVerdict TurnAway(BanEntry ban)
     {
         if (_settings.LogOnly)
             return NpVerdict.Allow;
@@ -272,7 +273,7 @@ public sealed class AntiHammerPlugin : NpPlugin
         // Retry-After: 1 and never 0 or less.
         var seconds = Math.Max((int)Math.Ceiling((ban.ExpiresUtc - _clock.GetUtcNow().UtcDateTime).TotalSeconds), 1);
         // The body is ASCII, so its character count is also its byte count for Content-Length.
-        return System.Text.Encoding.ASCII.GetBytes(
+        return Encoding.ASCII.GetBytes(
             "HTTP/1.1 403 Forbidden\r\nContent-Type: text/plain; charset=utf-8\r\n" +
             $"Content-Length: {body.Length}\r\nRetry-After: {seconds}\r\n" +
             "Connection: " + (close ? "close" : "keep-alive") + "\r\n\r\n" + body);
