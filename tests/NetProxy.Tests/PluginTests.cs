@@ -176,7 +176,7 @@ public class PluginTests(ServiceFixture service)
     {
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
-        var byHeader = HttpProxy(client, AddPlugin(client, "010_MaxMind", "GeoFilter", new() { ["TrustedProxies"] = "127.0.0.1", ["DenyCountries"] = "FR" }), backend.Port);
+        var byHeader = HttpProxy(client, AddPlugin(client, "NetProxy.Plugins.GeoFilter", "GeoFilter", new() { ["TrustedProxies"] = "127.0.0.1", ["DenyCountries"] = "FR" }), backend.Port);
 
         var denied = await Net.ExchangeAsync(byHeader.ListenPort, Net.Get("site", extra: "CF-Connecting-IP: 203.0.113.5\r\nCF-IPCountry: FR\r\n"));
         Assert.StartsWith("HTTP/1.1 403", denied);
@@ -185,7 +185,7 @@ public class PluginTests(ServiceFixture service)
 
         var database = Path.Combine(Directory.CreateTempSubdirectory().FullName, "country.mmdb");
         File.WriteAllBytes(database, Mmdb.LoopbackIn("DE"));
-        var byDatabase = HttpProxy(client, AddPlugin(client, "010_MaxMind", "GeoFilter",
+        var byDatabase = HttpProxy(client, AddPlugin(client, "NetProxy.Plugins.GeoFilter", "GeoFilter",
             new() { ["CountryDatabase"] = database, ["AllowPrivate"] = "false", ["DenyCountries"] = "DE" }), backend.Port);
         Assert.True(await Net.IsClosedAsync(byDatabase.ListenPort));
     }

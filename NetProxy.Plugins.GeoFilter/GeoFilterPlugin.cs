@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using MaxMind.Db;
@@ -67,30 +68,30 @@ public sealed class GeoFilterPlugin : NpPlugin
     /// <inheritdoc/>
     public override ValueTask OnServiceStartingAsync(CancellationToken cancellationToken)
     {
-        var options = new SettingsReader(Host.Settings);
-        _logOnly = options.Flag("LogOnly", false);
-        _trusted = new(options.List("TrustedProxies"), options.Problems, "TrustedProxies");
+        var settings = new SettingsReader(Host.Settings);
+        _logOnly = settings.Flag("LogOnly", false);
+        _trusted = new(settings.List("TrustedProxies"), settings.Problems, "TrustedProxies");
 
         var allow = new List<AddressRange>();
-        foreach (var value in options.List("Allow"))
+        foreach (var value in settings.List("Allow"))
             if (AddressRange.TryParse(value, out var range))
                 allow.Add(range);
             else
-                options.Problems.Add($"'{value}' in the setting Allow is not an address or a range of addresses, so it is left out.");
+                settings.Problems.Add($"'{value}' in the setting Allow is not an address or a range of addresses, so it is left out.");
 
         _policy = new()
         {
-            AllowCountries = Countries(options, "AllowCountries"),
-            DenyCountries = Countries(options, "DenyCountries"),
-            DenyAsns = Asns(options, "DenyAsns"),
-            AllowAsns = Asns(options, "AllowAsns"),
-            AllowUnknown = options.Flag("AllowUnknown", true),
-            AllowPrivate = options.Flag("AllowPrivate", true),
+            AllowCountries = Countries(settings, "AllowCountries"),
+            DenyCountries = Countries(settings, "DenyCountries"),
+            DenyAsns = Asns(settings, "DenyAsns"),
+            AllowAsns = Asns(settings, "AllowAsns"),
+            AllowUnknown = settings.Flag("AllowUnknown", true),
+            AllowPrivate = settings.Flag("AllowPrivate", true),
             Allow = allow,
         };
 
-        var countryFile = options.Text("CountryDatabase");
-        var asnFile = options.Text("AsnDatabase");
+        var countryFile = settings.Text("CountryDatabase");
+        var asnFile = settings.Text("AsnDatabase");
         // Relative paths are resolved against the data directory, not the working directory.
         _countryFile = countryFile is null ? null : Path.GetFullPath(countryFile, Host.DataDirectory);
         _asnFile = asnFile is null ? null : Path.GetFullPath(asnFile, Host.DataDirectory);
@@ -99,7 +100,7 @@ public sealed class GeoFilterPlugin : NpPlugin
         if (_lookup is null && (_countryFile is not null || _asnFile is not null))
         {
             foreach (var file in new[] { _countryFile, _asnFile }.OfType<string>().Where(o => !File.Exists(o)))
-                options.Problems.Add($"The database '{file}' does not exist yet. It is loaded when it does.");
+                settings.Problems.Add($"The database '{file}' does not exist yet. It is loaded when it does.");
 
             // A file that is missing now is passed as null, so the other database can still load;
             // it is picked up later by the stamp check.
@@ -109,12 +110,12 @@ public sealed class GeoFilterPlugin : NpPlugin
 
         // A lookup given directly may carry ASNs, so the warning is only for loaded files.
         if (_policy.DenyAsns.Count + _policy.AllowAsns.Count > 0 && _asnFile is null && (_load is not null || _lookup is null))
-            options.Problems.Add("DenyAsns and AllowAsns need an AsnDatabase, so they do nothing.");
+            settings.Problems.Add("DenyAsns and AllowAsns need an AsnDatabase, so they do nothing.");
 
         if (_policy.HasRules && _lookup is null && !_trusted.Any)
-            options.Problems.Add("There are rules, but no CountryDatabase and no TrustedProxies to take CF-IPCountry from, so nobody can be placed: set CountryDatabase to a .mmdb file.");
+            settings.Problems.Add("There are rules, but no CountryDatabase and no TrustedProxies to take CF-IPCountry from, so nobody can be placed: set CountryDatabase to a .mmdb file.");
 
-        foreach (var problem in options.Problems)
+        foreach (var problem in settings.Problems)
             Host.Log(NpPluginLogLevel.Warning, problem);
 
         Host.Log(NpPluginLogLevel.Information, _policy.HasRules
@@ -172,7 +173,7 @@ public sealed class GeoFilterPlugin : NpPlugin
             {
                 var reason = Check(client, null);
                 if (reason is not null)
-                    return ValueTask.FromResult(Turn(client, reason, connection));
+                    return ValueTask.FromResult(TurnAway(client, reason, connection));
             }
         }
         catch (Exception ex)
@@ -214,7 +215,7 @@ public sealed class GeoFilterPlugin : NpPlugin
                     : null;
 
                 var reason = Check(client, hint);
-                if (reason is not null && !Turn(client, reason, connection).Allowed)
+                if (reason is not null && !TurnAway(client, reason, connection).Allowed)
                 {
                     if (data.CanRespond)
                     {
@@ -256,7 +257,7 @@ public sealed class GeoFilterPlugin : NpPlugin
         return _policy.Check(client, lookup, countryHint);
     }
 
-    private NpVerdict Turn(IPAddress client, string? reason, INpConnection connection)
+    private NpVerdict TurnAway(IPAddress client, string? reason, INpConnection connection)
     {
         Interlocked.Increment(ref _count);
         // A null reason is counted under the empty string, as a dictionary key cannot be null.
@@ -378,7 +379,7 @@ internal sealed class MaxMindLookup : IGeoLookup, IDisposable
 
     public long? Asn(IPAddress address)
         => _asn?.Find<Dictionary<string, object?>>(address) is { } data && data.TryGetValue("autonomous_system_number", out var number)
-            ? Convert.ToInt64(number, System.Globalization.CultureInfo.InvariantCulture)
+            ? Convert.ToInt64(number, CultureInfo.InvariantCulture)
             : null;
 
     public void Dispose()
