@@ -39,8 +39,7 @@ namespace NetProxy.PluginApi
         /// <summary>
         /// <para>
         /// The connection or sending ended without response from the endpoint.
-        /// Typically, this happens when the client is not allowed by a <see cref="IConnectionPluginV1.OrderEndpoints"/>
-        /// method.
+        /// Typically, this happens when the client is not allowed by <see cref="NpPlugin.OnConnectingAsync"/>.
         /// </para>
         /// </summary>
         Denied = 3,
@@ -48,7 +47,7 @@ namespace NetProxy.PluginApi
         /// <summary>
         /// <para>
         /// The connection was closed because the endpoint was unavailable.
-        /// Typically handled as a possible simulation in <see cref="IConnectionPluginV1.EndpointUnavailableAsync"/>.
+        /// Typically handled as a possible simulation in <see cref="NpPlugin.OnEndpointsUnavailableAsync"/>.
         /// </para>
         /// </summary>
         EndpointUnavailable = 4,

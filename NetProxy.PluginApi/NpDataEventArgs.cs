@@ -5,7 +5,7 @@ namespace NetProxy.PluginApi
     /// <summary>
     /// <para>
     /// Provides information about data exchanged over a connection.
-    /// See <see cref="IConnectionPluginV1.ClientSentAsync"/> and <see cref="IConnectionPluginV1.EndpointSentAsync"/>.
+    /// See <see cref="NpPlugin.OnDataReceivedAsync"/> and <see cref="NpPlugin.OnDataSendingAsync"/>.
     /// </para>
     /// </summary>
     public sealed class NpDataEventArgs
@@ -45,7 +45,7 @@ namespace NetProxy.PluginApi
         /// <param name="canRespond">
         /// <para>
         /// Indicates, whether the client can be responded to from this event, for example to deny service (available with
-        /// <see cref="IConnectionPluginV1.ClientSentAsync"/>, only).
+        /// <see cref="NpPlugin.OnDataReceivedAsync"/> of data from the client, only).
         /// </para>
         /// </param>
         public NpDataEventArgs(INpConnection connection, NpDataDirection direction, ReadOnlyMemory<byte> data,

@@ -7,7 +7,7 @@ namespace NetProxy.PluginApi
     /// <summary>
     /// <para>
     /// Provides information about the order of the endpoints in an incoming connection.
-    /// See <see cref="IConnectionPluginV1.OrderEndpoints"/>.
+    /// See <see cref="NpPlugin.OnEndpointsOrderingAsync"/>.
     /// </para>
     /// </summary>
     public sealed class NpEndpointOrderEventArgs

@@ -7,7 +7,7 @@ namespace NetProxy.PluginApi
     /// <summary>
     /// <para>
     /// Provides information about a connection which could not be established.
-    /// See <see cref="IConnectionPluginV1.EndpointUnavailableAsync"/>.
+    /// See <see cref="NpPlugin.OnEndpointsUnavailableAsync"/>.
     /// </para>
     /// </summary>
     /// <param name="connection">

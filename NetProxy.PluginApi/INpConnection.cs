@@ -10,9 +10,9 @@ namespace NetProxy.PluginApi
     /// </summary>
     /// <remarks>
     /// <para>
-    /// A connection starts when the proxy receives a matching connection from a client (a call to some interface of
-    /// <see cref="IConnectionPluginV1"/>) and ends when communication ends or times out or when anything
-    /// other happens, which terminates the relay prematurely and is signaled to the plugin using <see cref="IConnectionPluginV1.Closed"/>.
+    /// A connection starts when the proxy receives a matching connection from a client (see
+    /// <see cref="NpPlugin.OnConnectingAsync"/>) and ends when communication ends or times out or when anything
+    /// other happens, which terminates the relay prematurely and is signaled to the plugin using <see cref="NpPlugin.OnDisconnectedAsync"/>.
     /// </para>
     /// <para>
     /// A <see cref="INpConnection"/> contains all information about the relay, hence it may be grabbed in a plugin's method and
@@ -106,7 +106,7 @@ namespace NetProxy.PluginApi
         /// <remarks>
         /// <para>
         /// Available after the connection to an endpoint has actually been established,
-        /// thus not for an earlier invocation of <see cref="IConnectionPluginV1.OrderEndpoints"/>.
+        /// thus not for an earlier invocation of <see cref="NpPlugin.OnEndpointsOrderingAsync"/>.
         /// </para>
         /// </remarks>
         NpEndpointInfo? Endpoint { get; }
