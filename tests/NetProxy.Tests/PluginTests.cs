@@ -135,7 +135,7 @@ public class PluginTests(ServiceFixture service)
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
         var port = ManagementTests.FreePort();
-        var plugin = AddPlugin(client, "012_NetProxyPluginsMetrics", "Metrics", new() { ["Listen"] = $"127.0.0.1:{port}" });
+        var plugin = AddPlugin(client, "NetProxy.Plugins.Metrics", "Metrics", new() { ["Listen"] = $"127.0.0.1:{port}" });
         var proxy = HttpProxy(client, plugin, backend.Port);
 
         await Net.ExchangeAsync(proxy.ListenPort, Net.Get("site"));

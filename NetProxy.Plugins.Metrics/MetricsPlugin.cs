@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Channels;
 using NetProxy.PluginApi;
@@ -16,7 +18,7 @@ namespace NetProxy.Plugins.Metrics
     /// lock, and this plug-in's totals are plug-in-local: they count what was observed and
     /// answered while it was loaded.
     /// </summary>
-    [NetProxy.PluginApi.NpPlugin("Metrics", Version = "1.0", Author = "WelmeTia",
+    [NpPlugin("Metrics", Version = "1.0", Author = "WelmeTia",
         Description = "Publishes connection, traffic and HTTP metrics in the Prometheus text format.")]
     public sealed class MetricsPlugin : NpPlugin
     {
@@ -519,7 +521,7 @@ namespace NetProxy.Plugins.Metrics
         {
             // "R" round-trips the double, and the invariant culture keeps a dot as the decimal
             // separator whatever the machine's locale.
-            return value.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+            return value.ToString("R", CultureInfo.InvariantCulture);
         }
     }
 
@@ -632,10 +634,10 @@ namespace NetProxy.Plugins.Metrics
                 return false;
             }
             // Constant-time, so that the time a wrong guess takes says nothing about the secret.
-            return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                System.Security.Cryptography.SHA256.HashData(
+            return CryptographicOperations.FixedTimeEquals(
+                SHA256.HashData(
                     Encoding.UTF8.GetBytes(value[7..].Trim())),
-                System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(_token)));
+                SHA256.HashData(Encoding.UTF8.GetBytes(_token)));
         }
 
         private static byte[] Response(int status, string reason, string body, bool includeBody,
