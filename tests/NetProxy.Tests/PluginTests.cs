@@ -116,14 +116,14 @@ public class PluginTests(ServiceFixture service)
     {
         using var client = service.Connect();
         using var backend = new Backend("A", http: true);
-        var forced = HttpProxy(client, AddPlugin(client, "013_NetProxyPluginsMaintenance", "Maintenance", new() { ["Force"] = "true" }), backend.Port);
+        var forced = HttpProxy(client, AddPlugin(client, "NetProxy.Plugins.Maintenance", "Maintenance", new() { ["Force"] = "true" }), backend.Port);
 
         var response = await Net.ExchangeAsync(forced.ListenPort, Net.Get("site"));
         Assert.StartsWith("HTTP/1.1 503 Service Unavailable", response);
         Assert.Contains("Retry-After: 120", response);
         Assert.Empty(backend.Requests);
 
-        var down = HttpProxy(client, AddPlugin(client, "013_NetProxyPluginsMaintenance", "Maintenance", new() { ["Title"] = "Back soon" }), ManagementTests.FreePort());
+        var down = HttpProxy(client, AddPlugin(client, "NetProxy.Plugins.Maintenance", "Maintenance", new() { ["Title"] = "Back soon" }), ManagementTests.FreePort());
         response = await Net.ExchangeAsync(down.ListenPort, Net.Get("site"));
         Assert.StartsWith("HTTP/1.1 503", response);
         Assert.Contains("Back soon", response);

@@ -179,8 +179,8 @@ public sealed class MaintenancePlugin : NpPlugin
     {
         // While Force is on, a planned window is never logged as started; when Force is off and
         // one is on, its end time is given here.
-        DateTime? now = _settings.Force ? null : _settings.Schedule.ActiveUntil(_clock.GetUtcNow().UtcDateTime);
-        bool down = now != null;
+        DateTime? until = _settings.Force ? null : _settings.Schedule.ActiveUntil(_clock.GetUtcNow().UtcDateTime);
+        bool down = until != null;
         // Only a change is logged, so a window that lasts for hours gives one line when it starts
         // and one when it ends, not one every 30 seconds.
         if (down != _plannedWindowOn)
@@ -188,7 +188,7 @@ public sealed class MaintenancePlugin : NpPlugin
             _plannedWindowOn = down;
             Host.Log(down ? NpPluginLogLevel.Warning : NpPluginLogLevel.Information,
                 down
-                    ? $"The planned maintenance window has started: every request gets the {_settings.StatusCode} page until {now:u}."
+                    ? $"The planned maintenance window has started: every request gets the {_settings.StatusCode} page until {until:u}."
                     : "The planned maintenance window has ended: the site is back.");
         }
 

@@ -82,12 +82,11 @@ public sealed class MaintenanceSettings
         // ranges that parse are checked against clients.
         List<string> allow = (Text("Allow") ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
         var allowRanges = new List<AddressRange>();
-        // TryParse fills range by ref; each range that parses is added to the list before the next
+        // TryParse fills range; each range that parses is added to the list before the next
         // item is read.
-        AddressRange range = default;
         foreach (string item in allow)
         {
-            if (AddressRange.TryParse(item, out range))
+            if (AddressRange.TryParse(item, out AddressRange range))
             {
                 allowRanges.Add(range);
             }
@@ -99,8 +98,8 @@ public sealed class MaintenanceSettings
 
         // Numbered settings are read from the original dictionary, not from the case-insensitive
         // copy.
-        var hereAndThere = new SettingsReader(settings);
-        MaintenanceSchedule schedule = MaintenanceSchedule.Parse(hereAndThere.Numbered("Window"), hereAndThere.Numbered("Weekly"), hereAndThere.Numbered("Daily"), Text("TimeZone"), problems);
+        var reader = new SettingsReader(settings);
+        MaintenanceSchedule schedule = MaintenanceSchedule.Parse(reader.Numbered("Window"), reader.Numbered("Weekly"), reader.Numbered("Daily"), Text("TimeZone"), problems);
 
         // Schedule is read first so its problems come before the number problems in the list.
         return new MaintenanceSettings
