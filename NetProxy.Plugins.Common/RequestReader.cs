@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -348,7 +349,7 @@ internal sealed class RequestReader
 
 		// HexNumber takes no sign or prefix, so "0x10" faults. An overflowing size fails to parse
 		// and faults too.
-		if(!long.TryParse(line, System.Globalization.NumberStyles.HexNumber, null, out long size) || size < 0)
+		if(!long.TryParse(line, NumberStyles.HexNumber, null, out long size) || size < 0)
 		{
 			Fault(); // not a chunk size
 			return span.Length;

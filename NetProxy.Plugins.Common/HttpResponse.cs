@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 
 namespace NetProxy.Plugins.Common;
@@ -45,8 +46,8 @@ internal static class HttpResponse
         502 => "Bad Gateway",
         503 => "Service Unavailable",
         504 => "Gateway Timeout",
-        _ => Enum.IsDefined(typeof(System.Net.HttpStatusCode), status)
-            ? string.Concat(((System.Net.HttpStatusCode)status).ToString().Select((c, i) => i > 0 && char.IsUpper(c) && char.IsLower(((System.Net.HttpStatusCode)status).ToString()[i - 1]) ? " " + c : c.ToString()))  // the enum name split into words
+        _ => Enum.IsDefined(typeof(HttpStatusCode), status)
+            ? string.Concat(((HttpStatusCode)status).ToString().Select((c, i) => i > 0 && char.IsUpper(c) && char.IsLower(((HttpStatusCode)status).ToString()[i - 1]) ? " " + c : c.ToString()))  // the enum name split into words
             : "Unknown"
     };
 }

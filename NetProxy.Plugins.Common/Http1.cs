@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace NetProxy.Plugins.Common;
@@ -305,7 +306,7 @@ internal sealed class Http1StreamParser
         _line.Clear();
         var ext = text.IndexOf(';');
         if (ext >= 0) text = text[..ext];
-        if (!long.TryParse(text, System.Globalization.NumberStyles.HexNumber, null, out var size) || size < 0)
+        if (!long.TryParse(text, NumberStyles.HexNumber, null, out var size) || size < 0)
         {
             Stop();
             return [];

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
+using System.Net.Sockets;
 
 namespace NetProxy.Plugins.Common;
 
@@ -120,7 +121,7 @@ internal readonly struct AddressRange
 		{
 			address = address.MapToIPv4();
 		}
-		if(address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6)
+		if(address.AddressFamily != AddressFamily.InterNetworkV6)
 		{
 			return address.ToString();
 		}
