@@ -199,7 +199,7 @@ public class PluginTests(ServiceFixture service)
 
         foreach (var (percent, expected) in new[] { (100, "B"), (0, "A") })
         {
-            var plugin = AddPlugin(client, "015_NetProxyPluginsTrafficSplit", "TrafficSplit",
+            var plugin = AddPlugin(client, "NetProxy.Plugins.TrafficSplit", "TrafficSplit",
                 new() { ["Rule1"] = $"endpoints=127.0.0.1:{b.Port}; percent={percent}; mode=only" });
             var configuration = ProxyTests.Proxy(TrafficType.Http, ConnectionPattern.RoundRobin, a.Port, b.Port);
             configuration.PluginIds = [plugin.Id];

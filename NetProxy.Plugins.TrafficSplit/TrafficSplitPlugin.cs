@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using NetProxy.PluginApi;
@@ -168,7 +169,7 @@ public sealed class TrafficSplitPlugin : NpPlugin
         // With a sticky client, the same client and rule always choose the same way.
         var source = rule.StickyToClient
             ? rule.Salt + "|" + (AddressRange.TryParseAddress(connection.ClientAddress, out var address)
-                ? AddressRange.KeyOf(address!)
+                ? AddressRange.KeyOf(address)
                 : connection.ClientAddress)
             : rule.Salt + "|" + Guid.NewGuid();
         // Takes the first four bytes of the SHA-256 hash, modulo 10000, and compares with the
@@ -228,8 +229,8 @@ public sealed class TrafficSplitPlugin : NpPlugin
         // A trailing '%' is allowed, and the invariant culture means the decimal point is always
         // '.'. NaN fails the range test and is refused.
         if (!(values.GetValueOrDefault("percent") is { } percentText
-              && double.TryParse(percentText.TrimEnd('%'), System.Globalization.NumberStyles.Float,
-                  System.Globalization.CultureInfo.InvariantCulture, out var percent)
+              && double.TryParse(percentText.TrimEnd('%'), NumberStyles.Float,
+                  CultureInfo.InvariantCulture, out var percent)
               && percent is not (< 0 or > 100)))
         {
             error = "A rule needs percent=0 to 100.";
