@@ -15,7 +15,7 @@ namespace NetProxy.Service.Plugins
         /// Plug-ins that declare an ApiVersion above this value are refused at load time; those
         /// that declare none, or a lower one, are loaded.
         /// </summary>
-        private const int HostApiVersion = 1;
+        private const int HostApiVersion = NpPluginApiInfo.Version;
 
         private NpPluginLoadContext? _context;
 

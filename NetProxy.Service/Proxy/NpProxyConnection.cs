@@ -465,7 +465,7 @@ internal sealed class NpProxyConnection : INpConnection, INpActiveConnection
         {
             // At most 64 KiB is held; a client that sends that much without a readable host is
             // routed with a null host.
-            while (held.Length < 64 * 1024)
+            while (held.Length < NpHostRouter.MaxHeaderBytes)
             {
                 int read = await _clientStream!.ReadAsync(buffer.AsMemory(), timeout.Token);
                 if (read <= 0)
