@@ -257,10 +257,9 @@ namespace NetProxy.Service.Proxy
 
                 var address = NormalizeHost(host);
 
-                IPAddress? literal;
                 IPAddress? selected;
 
-                if (IPAddress.TryParse(address, out literal))
+                if (IPAddress.TryParse(address, out IPAddress? literal))
                 {
                     selected = literal;
                 }

@@ -60,7 +60,7 @@ namespace NetProxy.Service.Proxy
         private void Start()
         {
             _receiveLoop = Task.Run(ReceiveLoopAsync);
-            _sweep = new Timer(static _ => ((NpUdpListener)_).Sweep(), this, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            _sweep = new Timer(static state => ((NpUdpListener)state!).Sweep(), this, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
 
         public void Stop()
