@@ -1,3 +1,5 @@
+using NetProxy.Library.Payloads;
+
 namespace NetProxy.Client.Classes
 {
     /// <summary>
@@ -20,7 +22,7 @@ namespace NetProxy.Client.Classes
 
         public static readonly TimeSpan Window = TimeSpan.FromMinutes(5);
 
-        public void Add(IReadOnlyList<Library.Payloads.NpProxyGridStats> statistics, DateTime time)
+        public void Add(IReadOnlyList<NpProxyGridStats> statistics, DateTime time)
         {
             AddSample(All, time, statistics.Aggregate(0UL, (sum, o) => sum + o.BytesWritten),
                 statistics.Aggregate(0UL, (sum, o) => sum + o.BytesRead),
