@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using NetProxy.Library;
 using NetProxy.Library.Payloads;
 using NetProxy.Library.Payloads.ReliableMessages;
@@ -95,8 +96,8 @@ namespace NetProxy.Service
         /// </summary>
         private static readonly JsonSerializerSettings _backupFormat = new()
         {
-            Formatting = Newtonsoft.Json.Formatting.Indented,
-            Converters = { new Newtonsoft.Json.Converters.StringEnumConverter() },
+            Formatting = Formatting.Indented,
+            Converters = { new StringEnumConverter() },
             NullValueHandling = NullValueHandling.Ignore
         };
 

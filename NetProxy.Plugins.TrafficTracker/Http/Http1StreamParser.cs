@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text;
+
 namespace NetProxy.Plugins.TrafficTracker.Http;
 
 /// <summary>
@@ -197,7 +200,7 @@ internal sealed class Http1StreamParser
     private HttpHead? ParseHead(ReadOnlySpan<byte> text)
     {
         // Latin1 maps every byte to one char, so bytes that are not ASCII cannot fail decoding.
-        var lines = System.Text.Encoding.Latin1.GetString(text).Split("\r\n");
+        var lines = Encoding.Latin1.GetString(text).Split("\r\n");
         var parts = lines[0].Split(' ', 3);
         // A response line may lack a reason phrase, so two parts are enough for a response but a
         // request needs three.
@@ -304,12 +307,12 @@ internal sealed class Http1StreamParser
         data = ReadLine(data, out var complete);
         if (!complete) return data;
 
-        var text = System.Text.Encoding.ASCII.GetString(new ReadOnlySpan<byte>(_line.ToArray())).Trim();
+        var text = Encoding.ASCII.GetString(new ReadOnlySpan<byte>(_line.ToArray())).Trim();
         _line.Clear();
 
         var sizeText = text.Split(';')[0]; // Anything after a `;` is a chunk extension, which is not needed.
         // A negative value is refused so _remaining cannot start below zero.
-        if (!long.TryParse(sizeText, System.Globalization.NumberStyles.HexNumber, null, out var size) || size < 0)
+        if (!long.TryParse(sizeText, NumberStyles.HexNumber, null, out var size) || size < 0)
         {
             Stop();
             return default;
