@@ -34,6 +34,7 @@ namespace NTDLS.CatMQ.Server
         private readonly string _folder;
         private readonly RmServer _server = new(new RmConfiguration());
         private readonly Timer _timer;
+        private bool _stopped;
 
         public Broker(string folder)
         {
@@ -64,6 +65,10 @@ namespace NTDLS.CatMQ.Server
         {
             _timer.Dispose();
             _server.Stop();
+            lock (_lock)
+            {
+                _stopped = true; // Waits for a save in progress; none starts after this.
+            }
         }
 
         private Queue Find(string queueName)
@@ -71,12 +76,16 @@ namespace NTDLS.CatMQ.Server
 
         /// <summary>
         /// Makes a change (none on the timer's tick), then hands out what can be handed out and saves the persistent
-        /// queues, unless nothing changed.
+        /// queues, unless nothing changed or the broker has stopped.
         /// </summary>
         private void Change(Action? change)
         {
             lock (_lock)
             {
+                if (_stopped)
+                {
+                    return;
+                }
                 change?.Invoke();
                 var now = DateTime.UtcNow;
                 foreach (var queue in _queues.Values)
